@@ -1,0 +1,35 @@
+/// <summary>
+/// 预定义的授权故障
+/// </summary>
+internal sealed class LicenseErrors
+{
+    public static LicenseFault Valid = new LicenseFault(1);
+
+    public static LicenseFault AssemblyNotLicensed = new LicenseFault(2);
+
+    public static LicenseFault AssemblyNotSigned = new LicenseFault(3);
+
+    public static LicenseFault BadLicenseFormat = new LicenseFault(4);
+
+    public static LicenseFault ComponentNotLicensed = new LicenseFault(6);
+
+    public static LicenseFault InvalidSignature = new LicenseFault(8);
+
+    public static LicenseFault LicenseExpired = new LicenseFault(9);
+
+    public static LicenseFault NoPublicKey = new LicenseFault(10);
+
+    public static LicenseFault NoSignature = new LicenseFault(12);
+
+    public static LicenseFault TimeRollback = new LicenseFault(13);
+
+    /// <summary>
+    /// 故障无效时抛出对应的授权异常。
+    /// </summary>
+    /// <param name="fault">授权故障</param>
+    public static void ThrowIfInvalid(LicenseFault fault)
+    {
+        if (!fault.IsValid())
+            throw fault.ToException(null);
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using Babel.Licensing;
+
+/// <summary>
+/// XML 证书验证器
+/// </summary>
+internal sealed class XmlLicenseValidator : ValidationReporter
+{
+    public override ILicense ValidateLicense(string licenseText, ILicenseContext context, Type type, object instance)
+    {
+        return new XmlLicenseManager { LicenseFactory = LicenseFactory, CurrentContext = context }.Validate(licenseText, type, instance);
+    }
+}

@@ -1,0 +1,238 @@
+using System;
+
+// Буферизующее преобразование: накапливает байты до полного блока и передает блок внутреннему преобразованию
+internal class BufferedTransform : TransformBase {
+	#region Поля
+
+	// Буфер одного блока
+	internal byte[] Data;
+	// Количество байт, уже лежащих в буфере
+	internal int Position;
+
+	internal bool Finished;
+
+	// Внутреннее блочное преобразование
+	internal IKeyProvider Inner;
+	#endregion
+
+	#region Конструкторы
+
+	protected BufferedTransform() {
+	}
+
+	#endregion
+
+	#region TransformBase Implementation
+
+	public override string Name {
+		get { return Inner.EncryptionMethod; }
+	}
+
+	public override void ChangeDirection(bool encrypt, RSACryptoTransform transform) {
+		Finished = encrypt;
+		WrappedStream wrapped = transform as WrappedStream;
+		if (wrapped != null) {
+			transform = wrapped.Inner;
+		}
+		Clear();
+		Inner.ChangeDirection(encrypt, transform);
+	}
+
+	// Размер блока внутреннего преобразования
+	public override int Forward() {
+		return Inner.Forward();
+	}
+
+	// Сколько байт будет выдано (только полные блоки) после добавления rawdataIdx байт
+	public override int RawData2Id(int rawdataIdx) {
+		int max = rawdataIdx + Position;
+		int mod = max % Data.Length;
+		return max - mod;
+	}
+
+	// Сколько байт будет выдано при финальном преобразовании
+	public override int Id2RawData(int nodeIdx) {
+		return nodeIdx + Position;
+	}
+
+	// Добавляет один байт. Возвращает количество записанных байт
+	public override int TransformBlock(byte src, byte[] dest, int offset) {
+		Data[Position++] = src;
+
+		// Если блок еще не заполнен
+		if (Position != Data.Length) {
+			return 0;
+		}
+
+		if (offset + Data.Length > dest.Length) {
+			throw new TransformException("Destination Buffer is too small");
+		}
+
+		Position = 0;
+		return Inner.TransformBlock(Data, 0, dest, offset);
+	}
+
+	public override byte[] TransformBlock(byte src) {
+		int size = RawData2Id(1);
+		byte[] output = size > 0 ? new byte[size] : null;
+
+		int written = TransformBlock(src, output, 0);
+
+		if (size <= 0) {
+			return output;
+		}
+
+		if (written < size) {
+			byte[] tmpBuffer = new byte[written];
+			Array.Copy(output, 0, tmpBuffer, 0, written);
+			output = tmpBuffer;
+		}
+
+		return output;
+	}
+
+	public override byte[] TransformBlock(byte[] src, int offset, int length) {
+		if (src == null) throw new ArgumentNullException("src");
+		if (length < 1) return null;
+
+		int size = RawData2Id(length);
+		byte[] tmpBuffer = size > 0 ? new byte[size] : null;
+
+		int res = TransformBlock(src, offset, length, tmpBuffer, 0);
+
+		if (size <= 0) {
+			return tmpBuffer;
+		}
+
+		if (res < size) {
+			// создаем массив байт правильного размера
+			byte[] rawdata = new byte[res];
+			Array.Copy(tmpBuffer, 0, rawdata, 0, res);
+			tmpBuffer = rawdata;
+		}
+
+		// Отдаем данные
+		return tmpBuffer;
+	}
+
+	public override int TransformBlock(byte[] src, int offset, int length, byte[] dest, int outputOffset) {
+		if (length < 0) throw new ArgumentException("length");
+		if (length == 0) return 0;
+
+		int blockSize = Forward();
+		int dLen = RawData2Id(length);
+
+		// Проверяем, что выделенных байт достаточно
+		if (dLen > 0 && outputOffset + dLen > dest.Length) {
+			throw new TransformException("Destination Buffer is too small");
+		}
+
+		int res = 0;
+		int free = Data.Length - Position;
+
+		if (length > free) {
+			// Дополняем буфер до полного блока и преобразуем его
+			Array.Copy(src, offset, Data, Position, free);
+			res += Inner.TransformBlock(Data, 0, dest, outputOffset);
+			Position = 0;
+			offset += free;
+			length -= free;
+
+			// Полные блоки преобразуем напрямую, минуя буфер
+			for (; length > Data.Length; length -= blockSize, offset += blockSize) {
+				res += Inner.TransformBlock(src, offset, dest, outputOffset + res);
+			}
+		}
+
+		// Остаток закинем в буфер
+		Array.Copy(src, offset, Data, Position, length);
+		Position += length;
+
+		if (Position == Data.Length) {
+			res += Inner.TransformBlock(Data, 0, dest, outputOffset + res);
+			Position = 0;
+		}
+
+		return res;
+	}
+
+	public override byte[] TransformFinalBlock() {
+		byte[] res = m_emptyArray;
+		int size = Id2RawData(0);
+
+		if (size <= 0) {
+			Clear();
+			return res;
+		}
+
+		res = new byte[size];
+		int written = TransformFinalBlock(res, 0);
+
+		if (written >= res.Length) {
+			return res;
+		}
+
+		byte[] tmpBuffer = new byte[written];
+		Array.Copy(res, 0, tmpBuffer, 0, written);
+		return tmpBuffer;
+	}
+
+	public override byte[] TransformFinalBlock(byte[] src, int offset, int length) {
+		if (src == null) throw new ArgumentNullException("src");
+
+		int size = Id2RawData(length);
+		byte[] dest = m_emptyArray;
+
+		if (size <= 0) {
+			Clear();
+			return dest;
+		}
+
+		dest = new byte[size];
+
+		int total = length > 0 ? TransformBlock(src, offset, length, dest, 0) : 0;
+		total += TransformFinalBlock(dest, total);
+
+		if (total >= dest.Length) {
+			return dest;
+		}
+
+		byte[] res = new byte[total];
+		Array.Copy(dest, 0, res, 0, total);
+		return res;
+	}
+
+	// Преобразует остаток буфера и записывает его в dest. После работы буфер очищается
+	public override int TransformFinalBlock(byte[] dest, int offset) {
+		try {
+			if (Position == 0) {
+				return 0;
+			}
+
+			if (!Inner.CanTransformPartialBlock) {
+				throw new TransformException(StringDecoder.Decode("", 63489));
+			}
+
+			if (offset + Position > dest.Length) {
+				throw new TransformException(StringDecoder.Decode("", 59833));
+			}
+
+			Inner.TransformBlock(Data, 0, Data, 0);
+			Array.Copy(Data, 0, dest, offset, Position);
+
+			return Position;
+		} finally {
+			Clear();
+		}
+	}
+
+	// Очистка буфера
+	public override void Clear() {
+		// Обнуляем массив
+		Array.Clear(Data, 0, Data.Length);
+		Position = 0;
+		// Очищаем внутреннее преобразование
+		Inner.Clear();
+	}
+	#endregion
+}

@@ -1,0 +1,7 @@
+internal sealed class SourceTargetFilter : Filter {
+	private KeyHandle key;
+	private EntryRef entry;
+	public override Expression ToCondition() {
+		return new CompositeNode(key, entry);
+	}
+}

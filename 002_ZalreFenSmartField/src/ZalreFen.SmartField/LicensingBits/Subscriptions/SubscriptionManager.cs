@@ -1,0 +1,6 @@
+namespace Licensing.Common.Subscriptions
+{
+    public class SubscriptionManager
+    {
+    }
+}
