@@ -1,6 +1,0 @@
-internal sealed class ForwardingFilter : Filter {
-	private readonly Criteria criteria;
-	public override Expression ToCondition() {
-		return criteria;
-	}
-}

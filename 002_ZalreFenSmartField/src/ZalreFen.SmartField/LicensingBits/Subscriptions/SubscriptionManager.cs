@@ -1,6 +1,0 @@
-namespace Licensing.Common.Subscriptions
-{
-    public class SubscriptionManager
-    {
-    }
-}
