@@ -74,7 +74,7 @@ internal sealed class LicenseLoader : ILicenseSource
          if (ex is Babel.Licensing.BabelLicenseException)
             throw;
 
-         throw LicenseErrors.BadLicenseFormat.CreateException(ex);
+         throw LicenseErrors.BadLicenseFormat.ToException(ex);
       }
    }
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Security.Permissions;
-using Babel.Licensing.Encryptions;
-using Babel.Licensing.Restrictions;
 
 namespace Babel.Licensing
 {
@@ -42,6 +40,15 @@ namespace Babel.Licensing
         public BabelLicenseException(
             LicenseStatus status, Exception innerException)
             : base(LicenseMessages.GetStatusMessage(status), innerException)
+        {
+            this.status = status;
+        }
+
+        public BabelLicenseException(
+            LicenseStatus status, string restrictionName, Exception innerException)
+            : base(restrictionName == null
+                ? LicenseMessages.GetStatusMessage(status)
+                : LicenseMessages.GetStatusMessage(status) + " (" + restrictionName + ")", innerException)
         {
             this.status = status;
         }

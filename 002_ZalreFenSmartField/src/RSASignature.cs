@@ -4,6 +4,25 @@ using System.Xml;
 using Babel.Licensing;
 using SysCrypto = System.Security.Cryptography;
 using SecureString = System.Security.SecureString;
+using Babel.Properties;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using KeyPairData = Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters;
+using PrivateKeyBlob = Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters;
+using KeyPairBlob = Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
+using CompositeBase = Org.BouncyCastle.Asn1.Asn1Sequence;
+using Expression = Org.BouncyCastle.Asn1.Asn1Object;
+using PemBlock = Org.BouncyCastle.OpenSsl.MiscPemGenerator;
+using RsaKeyConverter = Org.BouncyCastle.Security.DotNetUtilities;
 namespace Babel.Licensing
 {
 	/// <summary>
@@ -624,7 +643,7 @@ namespace Babel.Licensing
 			{
 				if(keyPair.PrivateKey == null)
 					throw new InvalidOperationException("No private key is present.");
-				return PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.PrivateKey).PrivateKey.GetEncoded();
+				return PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.PrivateKey).ParsePrivateKey().GetEncoded();
 			}
 		}
 
@@ -633,7 +652,7 @@ namespace Babel.Licensing
 			ValidateKeyState();
 
 			if(keyPair.PrivateKey != null)
-				return PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.PrivateKey).PrivateKey.GetEncoded();
+				return PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.PrivateKey).ParsePrivateKey().GetEncoded();
 			else
 				return SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(
 					keyPair.PublicKey).GetDerEncoded();

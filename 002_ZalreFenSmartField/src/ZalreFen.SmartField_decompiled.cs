@@ -87,7 +87,7 @@ internal sealed class SystemInfoProvider : Babel.Licensing.ISystemInformation
 		{
 			try
 			{
-				using IEnumerator<Dictionary<string, object>> enumerator = WmiQuery.QueryObjects("SELECT TotalPhysicalMemory FROM Win32_PhysicalMemory").GetEnumerator();
+				using IEnumerator<Dictionary<string, object>> enumerator = WmiQuery.QueryObjects("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem").GetEnumerator();
 				while (enumerator.MoveNext())
 				{
 					return Convert.ToInt64(enumerator.Current["TotalPhysicalMemory"]);
@@ -219,6 +219,8 @@ internal sealed class SystemInfoProvider : Babel.Licensing.ISystemInformation
 	public string[] EthernetCards => WmiQuery.QueryProperties("SELECT MacAddress FROM Win32_NetworkAdapterConfiguration WHERE IpEnabled=True", "MacAddress");
 
 	public string[] DiskSerialNumbers => WmiQuery.QueryProperties("SELECT SerialNumber FROM Win32_DiskDrive", "SerialNumber");
+
+	public string[] VolumeSerialNumbers => WmiQuery.QueryProperties("SELECT VolumeSerialNumber FROM Win32_LogicalDisk WHERE DriveType=3", "VolumeSerialNumber");
 
 	public string MotherboardSerialNumber
 	{

@@ -60,13 +60,18 @@ namespace ZalreFen.SmartField.Exchange
         /// <param name="actApplication">The instance of the Act! application</param>
         public static void CheckForZalreFen(ActApplication actApplication)
         {
+            if (_instance != null && actApplication != null && _instance.Parent != actApplication)
+            {
+                _instance = null;
+            }
+
             if (_instance == null
                 && actApplication != null)
             {
                 for (Int32 i = 0; i < actApplication.Controls.Count; ++i)
                 {
                     Control c = actApplication.Controls[i];
-                    if (c.Name == "IHostZalreFen")
+                    if (c.Name == ZalreFenAssumptions.IHOST_ZALREFEN_KEY)
                     {
                         _instance = c;
                         break;

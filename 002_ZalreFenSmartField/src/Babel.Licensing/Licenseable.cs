@@ -751,7 +751,7 @@ namespace Babel.Licensing {
 			var interfaceType = interfaceMap.InterfaceType;
 			if (interfaceType == null) throw new InvalidOperationException("Could not get create a builder for license.");
 
-			var interfaceMethod = interfaceType.GetMethod("Create");
+			var interfaceMethod = interfaceType.GetMethod("GetLicenseBuilder");
 			if (interfaceMethod == null) throw new InvalidOperationException("Could not invoke create method for builder.");
 
 			var builder = (ILicenseBuilder) interfaceMethod.Invoke(providerInstance, null);

@@ -45,7 +45,7 @@ internal static class ObjectCloner {
 		}
 		else {
 			Object clone = Activator.CreateInstance(source.GetType());
-			foreach(FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)) {
+			for(Type t = type; t != null; t = t.BaseType) foreach(FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)) {
 				Object value = field.GetValue(source);
 				if(value == null) {
 					continue;

@@ -224,6 +224,7 @@ internal sealed class BitWriter : IDisposable {
             index++;
         }
         stream.Write(buffer, 0, index);
+        buffer[0] = 0;
 
         bitCount = remaining % 8;
         if (bitCount <= 0) {

@@ -21,6 +21,11 @@ namespace ZalreFen.SmartField
         private System.ComponentModel.IContainer components;
         private Button btnCalculate;
 
+        public AutoField()
+        {
+            this.InitializeComponent();
+        }
+
         /// <summary>
         /// FriendlyName of the control, used when displaying the Component in the Layout Designer Toolbox.
         /// </summary>

@@ -35,7 +35,7 @@ internal static class LicenseMessages
         if      (name == "HostResolutionError") format = LocalizedStrings.HostResolutionError;
         else if (name == "MaximumVersionIs")    format = LocalizedStrings.MaximumVersionIs;
 
-        if (format == null) return string.Empty;
+        if (format == null) format = name;
         return string.Format(format, args);
     }
 }

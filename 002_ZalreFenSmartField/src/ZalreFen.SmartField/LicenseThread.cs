@@ -97,7 +97,7 @@ internal sealed class TrialStateStore
     {
         var cryptoProvider = new DESCryptoServiceProvider();
         var saltBytes = Encoding.ASCII.GetBytes(salt);
-        cryptoProvider.IV = saltBytes;
+        cryptoProvider.IV = saltBytes.Take(cryptoProvider.BlockSize / 8).ToArray();
 
         var keyLength = cryptoProvider.LegalKeySizes[0].MinSize / 8;
         Array.Resize(ref saltBytes, keyLength);

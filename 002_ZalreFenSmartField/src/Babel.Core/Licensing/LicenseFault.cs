@@ -138,7 +138,7 @@ internal sealed class LicenseFault
         if (InnerException != null)
             return new BabelLicenseException(GetStatus(), InnerException);
 
-        return new BabelLicenseException(GetStatus(), exception);
+        return new BabelLicenseException(GetStatus(), restrictionName, exception);
     }
 
     /// <summary>

@@ -6,23 +6,23 @@ using System.Management;
 /// </summary>
 internal sealed class VirtualMachineDetector
 {
-    private const string PrimaryQuery = "PrimaryQuery";
+    private const string PrimaryQuery = "SELECT * FROM Win32_ComputerSystem";
 
-    private const string PrimaryProperty = "PrimaryProperty";
+    private const string PrimaryProperty = "Manufacturer";
 
-    private const string FirstMarker = "first-marker";
+    private const string FirstMarker = "microsoft corporation";
 
-    private const string SecondMarker = "second-marker";
+    private const string SecondMarker = "vmware";
 
-    private const string ThirdMarker = "ThirdMarker";
+    private const string ThirdMarker = "VirtualBox";
 
-    private const string SecondaryProperty = "SecondaryProperty";
+    private const string SecondaryProperty = "Model";
 
-    private const string SecondaryQuery = "SecondaryQuery";
+    private const string SecondaryQuery = "SELECT * FROM Win32_BaseBoard";
 
-    private const string DeviceProperty = "DeviceProperty";
+    private const string DeviceProperty = "Product";
 
-    private const string DeviceMarker = "DeviceMarker";
+    private const string DeviceMarker = "Virtual Machine";
 
     /// <summary>
     /// 检测到的标志

@@ -42,7 +42,7 @@ internal sealed class PfxCertificateLoader : IDisposable
     {            
         if (!disposing) return; 
         if (_csp == null) return; 
-        KeyFileReader.DeleteKeyContainer(ContainerName, ProviderName, (int)ProviderType);
+        KeyFileReader.DeleteKeyFromContainer(ContainerName, ProviderName, (int)ProviderType);
     }
 
     /// <summary>
@@ -96,13 +96,13 @@ internal sealed class PfxCertificateLoader : IDisposable
         // thirdly a PFX/P12 file which is imported with its password. 
 
         if (!string.IsNullOrEmpty(keyContainer))
-            return KeyFileReader.LoadFromContainer(keyContainer); 
+            return KeyFileReader.GetPublicKey(keyContainer); 
 
         if (string.IsNullOrEmpty(keyFile))
             throw new ArgumentException(@"If a store name is specified, a PFX/PKCS#12 or PEM file is required.");
 
         if (Path.GetExtension(keyFile).Equals(@".pfx", StringComparison.OrdinalIgnoreCase) == false)
-            return KeyFileReader.LoadFromFile(keyFile);
+            return KeyFileReader.GetPrivateKey(keyFile);
 
         if (password == null)
             throw new ArgumentException(@"If a PEM / PVK file is specified, a password is required.");
@@ -125,7 +125,7 @@ internal sealed class PfxCertificateLoader : IDisposable
         )
     {
         CryptDataBlob blob = new CryptDataBlob();
-        byte[] buffer = KeyFileReader.ReadFile(keyFile);
+        byte[] buffer = KeyFileReader.ReadKeyFile(keyFile);
 
         blob.Size = buffer.Length;
         blob.Data = Marshal.AllocHGlobal(buffer.Length);

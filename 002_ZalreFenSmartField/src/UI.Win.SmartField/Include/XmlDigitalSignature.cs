@@ -4,12 +4,17 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Xml;
+using Org.BouncyCastle.OpenSsl;
+using KeyPairData = Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters;
+using KeyPairBlob = Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
+using PemBlock = Org.BouncyCastle.OpenSsl.MiscPemGenerator;
+using RsaKeyConverter = Org.BouncyCastle.Security.DotNetUtilities;
 
 namespace Babel.Licensing
 {
 	public class XmlDigitalSignature : ISignatureProvider, ISignatureWriter, IRSAKeys, ISignatureKeyInfo
 	{
-		internal static readonly string DefaultAlgorithmName = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
+		internal static readonly string DefaultAlgorithmName = "http://www.w3.org/2000/09/xmldsig#";
 
 		private XmlDocument signedDoc;
 
@@ -124,11 +129,11 @@ namespace Babel.Licensing
 			PemWriter pw = new PemWriter(writer);
 
 			if (publicKeyOnly) {
-				KeyPairData publicKey = RsaKeyConverter.ToPublicKey(rsa);
-				pw.WriteBlock(new PemBlock(publicKey));
+				KeyPairData publicKey = RsaKeyConverter.GetRsaPublicKey(rsa);
+				pw.WriteObject(new PemBlock(publicKey));
 			} else {
-				KeyPairBlob keyPair = RsaKeyConverter.ToKeyPair(rsa);
-				pw.WriteBlock(new PemBlock(keyPair.KeyData));
+				KeyPairBlob keyPair = RsaKeyConverter.GetRsaKeyPair(rsa);
+				pw.WriteObject(new PemBlock(keyPair.Private));
 			}
 		}
 
@@ -241,7 +246,7 @@ namespace Babel.Licensing
 			SignedXml s = new SignedXml();
 			s.LoadXml(signature);
 
-			this.rsa = GetRsa(s);
+			this.rsa = this.rsa ?? GetRsa(s);
 		}
 
 		public void Sign() {

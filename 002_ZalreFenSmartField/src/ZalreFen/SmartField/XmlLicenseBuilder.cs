@@ -498,6 +498,12 @@ namespace Babel.Licensing
                 if (assembly.MinimumVersion != null)
                     assemblyElement.Add(new XAttribute("Version", assembly.MinimumVersion));
 
+                if (assembly.Culture != null)
+                    assemblyElement.Add(new XAttribute("Culture", assembly.Culture));
+
+                if (assembly.PublicKeyToken != null)
+                    assemblyElement.Add(new XAttribute("PublicKeyToken", assembly.PublicKeyToken));
+
                 if (assembly.MaximumVersion != null)
                     assemblyElement.Add(new XAttribute("MaximumVersion", assembly.MaximumVersion));
 

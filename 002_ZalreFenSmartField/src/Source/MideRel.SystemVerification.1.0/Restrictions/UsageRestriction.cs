@@ -24,7 +24,7 @@ namespace Babel.Licensing
 
         public override string Name
         {
-            get { return " (www.vendor.example)"; }
+            get { return RestrictionTypes.Usage; }
         }
 
         public bool? CanRunInVirtualEnvironment
@@ -40,12 +40,12 @@ namespace Babel.Licensing
         public override ValidationResult Validate(ILicenseContext context, Type type, object instance)
         {
             if (context == null)
-                throw new ArgumentNullException("(www.vendor.example)");
+                throw new ArgumentNullException("context");
 
             IEnvironmentInformation info = (IEnvironmentInformation)context.GetService(typeof(IEnvironmentInformation));
 
             if (info == null)
-                throw new InvalidOperationException("(www.vendor.example)");
+                throw new InvalidOperationException(ExceptionMessages.MissingEnvironmentInformation);
 
             string usageList = m_usage;
             if (!String.IsNullOrEmpty(usageList))

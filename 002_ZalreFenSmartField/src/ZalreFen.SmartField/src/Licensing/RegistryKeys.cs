@@ -101,7 +101,7 @@ namespace Babel.Licensing
                 key = @"\" + assemblyName.Name;
             }
 
-            return key;
+            return key.TrimStart('\\');
         }
 
         private static RegistryKey RegistryRoot(RegistryHive hive)

@@ -159,6 +159,26 @@ namespace ZalreFen.SmartField
 				this.TrackError("DelayInvokeContactChanged", ex);
 			}
 		}
+		private void InvokeContactChanged(Guid id)
+		{
+			try
+			{
+				if (this._wasbound)
+				{
+					Contact contact = this.GetContactFromBinding();
+					if (contact == null || contact.ID == id)
+						this.PerformContactChanged(contact);
+				}
+			}
+			catch (Exception ex)
+			{
+				this.TrackError("InvokeContactChanged", ex);
+			}
+			finally
+			{
+				this._contactchangedsuppress = false;
+			}
+		}
 		private void InvokePerformComponentBound()
 		{
 			try

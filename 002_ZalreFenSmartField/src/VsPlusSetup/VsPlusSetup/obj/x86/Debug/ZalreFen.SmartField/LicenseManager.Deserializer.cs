@@ -33,7 +33,7 @@ document = o;
 }
 catch (System.Exception p) {
 if(p is Babel.Licensing.BabelLicenseException)throw;
-throw LicenseErrors.BadLicenseFormat.azz(p);
+throw LicenseErrors.BadLicenseFormat.ToException(p);
 }
 }
 private void ParseLicenses(System.Xml.Linq.XDocument e,string o) {
@@ -160,7 +160,7 @@ string o = x.Value;
 Babel.Licensing.Restriction p = factory.CreateRestriction(o,e.ToString());
 if(p == null)throw new Babel.Licensing.BabelLicenseException(string.Format(StringDecoder.czp("",58687),o));
 Babel.Licensing.ILicenseSerializable s = p as Babel.Licensing.ILicenseSerializable;
-if(s == null)s = LicenseSerializerLocator.asa(p);
+if(s == null)s = LicenseSerializerLocator.GetSerializer(p);
 if(s != null) {
 using(System.Xml.XmlReader t = e.CreateReader()) {
 s.Read(t);

@@ -1,0 +1,22 @@
+using System;
+
+// Параметры вместе с источником вектора инициализации сообщения; блочному шифру передаются только внутренние параметры
+internal sealed class WrappedStream : RSACryptoTransform {
+	private readonly RSACryptoTransform inner;
+	private readonly IIvProvider ivProvider;
+
+	public WrappedStream(RSACryptoTransform inner, IIvProvider ivProvider) {
+		if (inner == null) throw new ArgumentNullException("inner");
+		if (ivProvider == null) throw new ArgumentNullException("ivProvider");
+		this.inner = inner;
+		this.ivProvider = ivProvider;
+	}
+
+	public RSACryptoTransform Inner {
+		get { return inner; }
+	}
+
+	public IIvProvider IvProvider {
+		get { return ivProvider; }
+	}
+}
