@@ -44,9 +44,12 @@ namespace ZalreFen.SmartField.Tests
         private static string LicenseXml(bool signed)
         {
             var license = new XmlLicense().WithId("7").WithFeature(ZalreFenLicensing.FEATURE_STANDARD, null, null);
-            var builder = signed ? new XmlLicenseBuilder(new RSASignature()) : new XmlLicenseBuilder();
+            var builder = new XmlLicenseBuilder();
             builder.AddOrUpdate(license);
-            if (signed) builder.Sign();
+            if (!signed) return builder.ToXml();
+            var key = new RSASignature();
+            key.CreateKeyPair();
+            builder.SignWith(key);
             return builder.ToXml();
         }
 

@@ -50,7 +50,7 @@ namespace ZalreFen.SmartField.Tests
                 { good.Replace("Ann", "Bob"), LicenseStatus.InvalidSignature },
                 { unsigned.ToXml(), LicenseStatus.NoSignature },
                 { "not a license", LicenseStatus.BadLicenseFormat },
-                { good.Replace("Name=\"Ann\"", "Name=\"Ann\" IssueDate=\"x\"").Replace("<Licensee", "<Fields><Field>v</Field></Fields><Licensee"), LicenseStatus.BadLicenseFormat },
+                { good.Replace("<Licensee", "<Fields><Field>v</Field></Fields><Licensee"), LicenseStatus.BadLicenseFormat },
                 { Sign(NewLicense("L1").ExpiresAt(DateTime.UtcNow.AddMinutes(-1))), LicenseStatus.LicenseExpired },
                 { Sign(NewLicense("L1").ForBetaTesters("changes", "RC", DateTime.UtcNow.AddDays(-1))), LicenseStatus.RestrictionExpired },
                 { Sign(NewLicense("L1").UseOnlyAt("Designtime")), LicenseStatus.InvalidRestriction },
@@ -111,7 +111,7 @@ namespace ZalreFen.SmartField.Tests
             BabelLicenseException e = Refused(new XmlLicenseManager(), Sign(expired, NewLicense("BETA").UseOnlyAt("Designtime")));
             Assert.Equal(LicenseStatus.MultipleLicenseValidationErrors, e.Status);
             Assert.Equal(new[] { LicenseStatus.LicenseExpired, LicenseStatus.InvalidRestriction },
-                ((AggregateException)e.InnerException).InnerExceptions.Select(x => ((BabelLicenseException)x).Status));
+                ((AggregateException)e.InnerException).InnerExceptions.Select(x => ((BabelLicenseException)x).Status).ToArray());
         }
 
         // With a type, only licenses for its assembly (name, wildcard, version) and its components hold.
