@@ -15,10 +15,7 @@ internal abstract class ValidationReporter
     /// <summary>Validates a license text and returns the license that holds.</summary>
     public abstract ILicense ValidateLicense(string licenseText, ILicenseContext context, Type type, object instance);
 
-    /// <summary>
-    /// Checks that the provider can verify (it holds a public key) and, for a type whose assembly has a
-    /// strong name, that an RSA key is that strong name's key.
-    /// </summary>
+    /// <summary>Checks that the provider can verify: it holds a public key.</summary>
     public static void CheckSignatureProvider(ISignatureProvider provider, Type type)
     {
         if (provider == null)
@@ -27,14 +24,29 @@ internal abstract class ValidationReporter
         IRSAKeys keys = provider as IRSAKeys;
         if (keys != null && !keys.HasPublicKey)
             throw LicenseErrors.NoPublicKey.ToException(null);
+    }
 
-        RSASignature rsa = provider as RSASignature;
-        byte[] strongNameKey = type != null ? ByteUtilities.GetPublicKeyOfType(type) : null;
-        if (rsa == null || strongNameKey == null)
-            return;
+    /// <summary>
+    /// The key a license text carries is trusted only when it is the strong name key of the licensed type's
+    /// assembly: without a type there is nothing to trust it by (NoPublicKey), an assembly without a strong name
+    /// gives no key (AssemblyNotSigned), another key does not verify (InvalidSignature). Null when the text is unsigned.
+    /// </summary>
+    public static ISignatureProvider GetTrustedSignatureProvider(ISignatureProvider documentProvider, Type type)
+    {
+        if (documentProvider == null)
+            return null;
+        if (type == null)
+            throw LicenseErrors.NoPublicKey.ToException(null);
 
-        if (rsa.ExportKeys(true) != RSASignature.FromStrongNamePublicKey(strongNameKey).ExportKeys(true))
+        byte[] strongNameKey = ByteUtilities.GetPublicKeyOfType(type);
+        if (strongNameKey == null)
+            throw LicenseErrors.AssemblyNotSigned.ToException(null);
+
+        RSASignature assemblyKey = RSASignature.FromStrongNamePublicKey(strongNameKey);
+        RSASignature documentKey = documentProvider as RSASignature;
+        if (documentKey == null || !documentKey.HasPublicKey || documentKey.ExportKeys(true) != assemblyKey.ExportKeys(true))
             throw LicenseErrors.InvalidSignature.ToException(null);
+        return assemblyKey;
     }
 
     /// <summary>Validates one license of a set: expiry, clock, components, then each restriction.</summary>

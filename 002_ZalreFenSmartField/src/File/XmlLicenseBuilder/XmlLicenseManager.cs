@@ -87,7 +87,7 @@ namespace Babel.Licensing
             document.Load(xml);
 
             if (sp == null)
-                sp = document.SignatureProvider;
+                sp = ValidationReporter.GetTrustedSignatureProvider(document.SignatureProvider, type);
 
             if (sp == null)
                 throw LicenseErrors.NoSignature.ToException(null);
