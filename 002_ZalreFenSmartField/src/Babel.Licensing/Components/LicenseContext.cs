@@ -93,11 +93,17 @@ namespace Babel.Licensing
         ILicense GetLicense(ILicenseContext context, Type type, object instance);
     }
 
-    /// <summary>Validates the XML license file <see cref="LicenseFile"/> for a licensed type.</summary>
+    /// <summary>
+    /// Validates the XML license file <see cref="LicenseFile"/> for a licensed type. The signature is verified with
+    /// <see cref="SignatureProvider"/>, else with the one the context serves, else with the licensed assembly's strong name key.
+    /// </summary>
     public class FileLicenseProvider : BabelLicenseProvider
     {
         /// <summary>The path of the license file.</summary>
         public static string LicenseFile { get; set; }
+
+        /// <summary>The public key that verifies the license file.</summary>
+        public ISignatureProvider SignatureProvider { get; set; }
 
         /// <summary>Returns the license of the file that holds for the type; null when there is no file.</summary>
         public override ILicense GetLicense(ILicenseContext context, Type type, object instance)
@@ -106,9 +112,13 @@ namespace Babel.Licensing
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 return null;
 
-            XmlLicenseManager manager = new XmlLicenseManager();
+            XmlLicenseManager manager = new XmlLicenseManager { SignatureProvider = SignatureProvider };
             if (context != null)
+            {
                 manager.CurrentContext = context;
+                if (manager.SignatureProvider == null)
+                    manager.SignatureProvider = context.GetService(typeof(ISignatureProvider)) as ISignatureProvider;
+            }
             return manager.Validate(File.ReadAllText(path), type, instance);
         }
     }
