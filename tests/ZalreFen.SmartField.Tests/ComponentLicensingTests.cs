@@ -17,16 +17,28 @@ namespace ZalreFen.SmartField.Tests
     {
     }
 
+    /// <summary>A System.ComponentModel context that serves the key licenses are verified with.</summary>
+    class KeyContext : LicenseContext
+    {
+        public override object GetService(Type type)
+        {
+            return type == typeof(ISignatureProvider) ? ComponentLicensingTests.PublicKey : null;
+        }
+    }
+
     /// <summary>FileLicenseProvider.LicenseFile is static and ZalreFenLicensing sets it too: run with those tests, alone.</summary>
     [Collection("ZalreFenLicensing")]
     public class ComponentLicensingTests : IDisposable
     {
+        static readonly RSASignature Key = XmlLicenseTests.NewKey();
+        internal static readonly RSASignature PublicKey = RSASignature.FromKeys(Key.ExportKeys(true));
         readonly string file = Path.GetTempFileName();
         readonly string previous = FileLicenseProvider.LicenseFile;
 
         public ComponentLicensingTests()
         {
             FileLicenseProvider.LicenseFile = file;
+            BabelLicenseManager.RegisterLicenseProvider(typeof(LicensedWidget), new FileLicenseProvider { SignatureProvider = PublicKey });
         }
 
         public void Dispose()
@@ -37,12 +49,11 @@ namespace ZalreFen.SmartField.Tests
 
         void WriteLicense(XmlLicense license)
         {
-            var key = new RSASignature();
-            key.CreateKeyPair();
-            license.SignWith(key).Save(file);
+            license.SignWith(Key).Save(file);
         }
 
-        // A7: a signed license file for the component's assembly and name licenses it, also through System.ComponentModel.
+        // A7: a signed license file for the component's assembly and name licenses it with the registered provider's key,
+        // and through System.ComponentModel with the key its context serves (without it the unsigned assembly gives none).
         [Fact]
         public void LicenseFile_LicensesComponent()
         {
@@ -56,8 +67,19 @@ namespace ZalreFen.SmartField.Tests
             Assert.True(BabelLicenseManager.IsValid(typeof(LicensedWidget), new LicensedWidget(), out license));
             Assert.Equal("W-1", license.Id);
 
-            using (License component = LicenseManager.Validate(typeof(LicensedWidget), new LicensedWidget()))
-                Assert.Equal("W-1", component.LicenseKey);
+            Assert.Throws<LicenseException>(() => LicenseManager.Validate(typeof(LicensedWidget), new LicensedWidget()));
+
+            LicenseContext context = LicenseManager.CurrentContext;
+            LicenseManager.CurrentContext = new KeyContext();
+            try
+            {
+                using (License component = LicenseManager.Validate(typeof(LicensedWidget), new LicensedWidget()))
+                    Assert.Equal("W-1", component.LicenseKey);
+            }
+            finally
+            {
+                LicenseManager.CurrentContext = context;
+            }
         }
 
         public static TheoryData<string, LicenseStatus> BadFiles()

@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Security.Cryptography;
 using Babel.Licensing;
 using Xunit;
 
@@ -9,6 +12,12 @@ namespace ZalreFen.SmartField.Tests
     {
         static readonly RSASignature Key = XmlLicenseTests.NewKey();
 
+        /// <summary>A manager that verifies with the caller's key (the public half of <see cref="Key"/>).</summary>
+        static XmlLicenseManager Manager()
+        {
+            return new XmlLicenseManager { SignatureProvider = RSASignature.FromKeys(Key.ExportKeys(true)) };
+        }
+
         static XmlLicense NewLicense(string id)
         {
             return new XmlLicense().WithId(id).LicensedTo("Ann").ExpiresAt(DateTime.UtcNow.AddDays(10));
@@ -16,7 +25,12 @@ namespace ZalreFen.SmartField.Tests
 
         static string Sign(params XmlLicense[] licenses)
         {
-            var builder = new XmlLicenseBuilder(Key);
+            return Sign(Key, licenses);
+        }
+
+        static string Sign(ISignatureProvider key, params XmlLicense[] licenses)
+        {
+            var builder = new XmlLicenseBuilder(key);
             foreach (XmlLicense license in licenses)
                 builder.AddOrUpdate(license);
             builder.Sign();
@@ -29,15 +43,31 @@ namespace ZalreFen.SmartField.Tests
             return Assert.Throws<BabelLicenseException>(() => manager.Validate(text, type));
         }
 
-        // A3: a good text gives back its license, with the license's own key or the one the caller sets.
+        // A3: a good text gives back its license, verified with the key the caller sets.
         [Fact]
         public void Validate_GoodText_ReturnsLicense()
         {
             string text = Sign(NewLicense("L1").UseOnlyAt("authenticated, Runtime"));
 
-            Assert.Equal("L1", new XmlLicenseManager().Validate(text).Id);
-            var manager = new XmlLicenseManager { SignatureProvider = RSASignature.FromKeys(Key.ExportKeys(true)) };
-            Assert.Equal("Ann", manager.Validate(text).Licensee.Name);
+            Assert.True(Manager().IsValid(text));
+            Assert.Equal("Ann", Manager().Validate(text).Licensee.Name);
+        }
+
+        // Without a caller's key the text is verified with the licensed assembly's strong name key, never its own.
+        [Fact]
+        public void Validate_WithoutCallersKey_TrustsOnlyTheStrongName()
+        {
+            var rsa = new RSACryptoServiceProvider(1024);
+            var name = new AssemblyName("StrongLicensed") { KeyPair = new StrongNameKeyPair(rsa.ExportCspBlob(true)), Version = new Version(1, 0) };
+            Type strong = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.Run)
+                .DefineDynamicModule("m").DefineType("Strong.Widget", TypeAttributes.Public).CreateType();
+            XmlLicense license = NewLicense("S").ForAssembly(strong.Assembly.FullName);
+
+            Assert.Equal("S", new XmlLicenseManager().Validate(Sign(new RSASignature(rsa), license), strong).Id);
+            string selfSigned = Sign(license);
+            Assert.Equal(LicenseStatus.InvalidSignature, Refused(new XmlLicenseManager(), selfSigned, strong).Status);
+            Assert.Equal(LicenseStatus.AssemblyNotSigned, Refused(new XmlLicenseManager(), selfSigned, typeof(ValidationTests)).Status);
+            Assert.Equal(LicenseStatus.NoPublicKey, Refused(new XmlLicenseManager(), selfSigned).Status);
         }
 
         public static TheoryData<string, LicenseStatus> BadTexts()
@@ -62,7 +92,7 @@ namespace ZalreFen.SmartField.Tests
         [MemberData(nameof(BadTexts))]
         public void Validate_BadText_ThrowsWithStatus(string text, LicenseStatus status)
         {
-            BabelLicenseException e = Refused(new XmlLicenseManager(), text);
+            BabelLicenseException e = Refused(Manager(), text);
             Assert.Equal(status, e.Status);
             Assert.StartsWith(LicenseMessagesOf(status), e.Message);
         }
@@ -88,7 +118,7 @@ namespace ZalreFen.SmartField.Tests
         public void Validate_CustomRestriction_ThroughEvent()
         {
             string text = Sign(NewLicense("L1").WithRestrictions(new SeatRestriction()));
-            var manager = new XmlLicenseManager();
+            var manager = Manager();
             Assert.Contains("Seats", Refused(manager, text).Message);
 
             int seats = 0;
@@ -106,9 +136,9 @@ namespace ZalreFen.SmartField.Tests
         public void Validate_SeveralLicenses()
         {
             XmlLicense expired = NewLicense("OLD").ExpiresAt(DateTime.UtcNow.AddDays(-1));
-            Assert.Equal("NEW", new XmlLicenseManager().Validate(Sign(expired, NewLicense("NEW"))).Id);
+            Assert.Equal("NEW", Manager().Validate(Sign(expired, NewLicense("NEW"))).Id);
 
-            BabelLicenseException e = Refused(new XmlLicenseManager(), Sign(expired, NewLicense("BETA").UseOnlyAt("Designtime")));
+            BabelLicenseException e = Refused(Manager(), Sign(expired, NewLicense("BETA").UseOnlyAt("Designtime")));
             Assert.Equal(LicenseStatus.MultipleLicenseValidationErrors, e.Status);
             Assert.Equal(new[] { LicenseStatus.LicenseExpired, LicenseStatus.InvalidRestriction },
                 ((AggregateException)e.InnerException).InnerExceptions.Select(x => ((BabelLicenseException)x).Status).ToArray());
@@ -130,7 +160,7 @@ namespace ZalreFen.SmartField.Tests
                 license.WithComponents(component);
             string text = Sign(license);
 
-            var manager = new XmlLicenseManager();
+            var manager = Manager();
             Assert.Equal("L1", manager.Validate(text).Id);
             if (status == null)
                 Assert.Equal("L1", manager.Validate(text, typeof(ValidationTests)).Id);

@@ -27,9 +27,9 @@ internal abstract class ValidationReporter
     }
 
     /// <summary>
-    /// The key a license text carries is trusted only when it is the strong name key of the licensed type's
-    /// assembly: without a type there is nothing to trust it by (NoPublicKey), an assembly without a strong name
-    /// gives no key (AssemblyNotSigned), another key does not verify (InvalidSignature). Null when the text is unsigned.
+    /// A signed license text is verified with the strong name key of the licensed type's assembly, never with a key
+    /// the text carries itself: without a type there is no key (NoPublicKey), an assembly without a strong name gives
+    /// none (AssemblyNotSigned), a text signed with another key fails verification. Null when the text is unsigned.
     /// </summary>
     public static ISignatureProvider GetTrustedSignatureProvider(ISignatureProvider documentProvider, Type type)
     {
@@ -41,12 +41,10 @@ internal abstract class ValidationReporter
         byte[] strongNameKey = ByteUtilities.GetPublicKeyOfType(type);
         if (strongNameKey == null)
             throw LicenseErrors.AssemblyNotSigned.ToException(null);
-
-        RSASignature assemblyKey = RSASignature.FromStrongNamePublicKey(strongNameKey);
-        RSASignature documentKey = documentProvider as RSASignature;
-        if (documentKey == null || !documentKey.HasPublicKey || documentKey.ExportKeys(true) != assemblyKey.ExportKeys(true))
+        if (!(documentProvider is RSASignature))
             throw LicenseErrors.InvalidSignature.ToException(null);
-        return assemblyKey;
+
+        return RSASignature.FromStrongNamePublicKey(strongNameKey);
     }
 
     /// <summary>Validates one license of a set: expiry, clock, components, then each restriction.</summary>

@@ -86,6 +86,9 @@ namespace Babel.Licensing
 
             document.Load(xml);
 
+            if (document.SignatureValue == null)
+                throw LicenseErrors.NoSignature.ToException(null);
+
             if (sp == null)
                 sp = ValidationReporter.GetTrustedSignatureProvider(document.SignatureProvider, type);
 

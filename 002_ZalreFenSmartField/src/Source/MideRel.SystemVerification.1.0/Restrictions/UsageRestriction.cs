@@ -66,7 +66,7 @@ namespace Babel.Licensing
             string processList = m_processList;
             if (!String.IsNullOrEmpty(processList))
             {
-                string[] processes = processList.Split(new char[] { ',', ';' });
+                string[] processes = processList.Split(new char[] { ',', ';', '\r', '\n' });
                 string appName = info.ApplicationName;
                 int index = 0;
                 for (; index < processes.Length; index++)
