@@ -31,7 +31,7 @@ internal static class Program
 		Console.WriteLine(xml);
 
 		// Validated with the public key only.
-		var manager = new XmlLicenseManager { SignatureProvider = RSASignature.FromKeys(key.ExportKeys(false)) };
+		var manager = new XmlLicenseManager { SignatureProvider = RSASignature.FromKeys(key.ExportKeys(true)) };
 		XmlLicense license = manager.Validate(xml);
 		Console.WriteLine("XML license {0} for {1}: valid until {2:d}", license.Id, license.Licensee.Name, license.ExpireDate);
 		Console.WriteLine("Changed text valid: {0}", manager.IsValid(xml.Replace("Jane Doe", "John Doe")));

@@ -149,10 +149,18 @@ namespace ZalreFen.SmartField.Tests
             Assert.Equal(text, text.Encrypt(new byte[] { 1, 2, 3 }).Decrypt(new byte[] { 1, 2, 3 }));
             Assert.Equal("", "".Encrypt("secret").Decrypt("secret"));
 
-            string wrong;
-            try { wrong = cipher.Decrypt("Secret"); }
-            catch (InvalidOperationException) { wrong = null; }
-            Assert.NotEqual(text, wrong);
+            Assert.NotEqual(text, TryDecrypt(cipher, "Secret"));
+
+            // Every UTF-8 byte of the password counts, not only as many as it has characters.
+            string sized = text.Encrypt("Größe-2025");
+            Assert.Equal(text, sized.Decrypt("Größe-2025"));
+            Assert.NotEqual(text, TryDecrypt(sized, "Größe-2099"));
+
+            string TryDecrypt(string encrypted, string password)
+            {
+                try { return encrypted.Decrypt(password); }
+                catch (InvalidOperationException) { return null; }
+            }
         }
 
         [Fact]

@@ -24,7 +24,8 @@ namespace ZalreFen.SmartField.Tests
             return new XmlDigitalSignature(RSASignature.FromKeys(key.ExportKeys(true)).ToRSA());
         }
 
-        // A2: a license signed with XML-DSig through the builder verifies; one changed character fails.
+        // A2: a license signed with XML-DSig through the builder validates with the caller's public key, through the
+        // manager and the builder; one changed character fails, also right after the same verifier passed the genuine text.
         [Fact]
         public void XmlDigitalSignature_SignsLicenseThroughBuilder_ChangedCharacterFails()
         {
@@ -41,20 +42,20 @@ namespace ZalreFen.SmartField.Tests
             builder.Sign();
             Assert.True(builder.Validate());
             string text = builder.ToXml();
+            string changed = text.Replace("Ann Lee", "Ann Lef");
             Assert.Contains("http://www.w3.org/2000/09/xmldsig#", text);
-
-            var read = new XmlLicenseBuilder();
-            read.Parse(text);
-            Assert.True(read.HasSignature);
-            Assert.Equal("Ann Lee", read.ToLicenses().Single().Licensee.Name);
-
-            XmlDigitalSignature verifier = PublicVerifier(key);
-            verifier.LoadXml(text);
-            Assert.True(verifier.VerifySignature());
             Assert.Equal(signer.SignatureValue, XmlDigitalSignature.CreateFromSignedXml(text).SignatureValue);
 
-            verifier.LoadXml(text.Replace("Ann Lee", "Ann Lef"));
-            Assert.False(verifier.VerifySignature());
+            XmlDigitalSignature verifier = PublicVerifier(key);
+            var manager = new XmlLicenseManager { SignatureProvider = verifier };
+            Assert.Equal("Ann Lee", manager.Validate(text).Licensee.Name);
+            Assert.Equal(LicenseStatus.InvalidSignature, Assert.Throws<BabelLicenseException>(() => manager.Validate(changed)).Status);
+
+            var read = new XmlLicenseBuilder(verifier);
+            read.Parse(text);
+            Assert.True(read.Validate());
+            read.Parse(changed);
+            Assert.False(read.Validate());
         }
 
         // The key that verifies is the caller's, not the one a (re-signed) document carries.

@@ -66,6 +66,9 @@ namespace ZalreFen.SmartField.Tests
             Assert.Equal("S", new XmlLicenseManager().Validate(Sign(new RSASignature(rsa), license), strong).Id);
             string selfSigned = Sign(license);
             Assert.Equal(LicenseStatus.InvalidSignature, Refused(new XmlLicenseManager(), selfSigned, strong).Status);
+            // An XML-DSig text too: signed with the strong name key it validates, signed with another it is refused.
+            Assert.Equal("S", new XmlLicenseManager().Validate(Sign(new RSASignature(rsa).ToXmlDigitalSignature(), license), strong).Id);
+            Assert.Equal(LicenseStatus.InvalidSignature, Refused(new XmlLicenseManager(), Sign(Key.ToXmlDigitalSignature(), license), strong).Status);
             Assert.Equal(LicenseStatus.AssemblyNotSigned, Refused(new XmlLicenseManager(), selfSigned, typeof(ValidationTests)).Status);
             Assert.Equal(LicenseStatus.NoPublicKey, Refused(new XmlLicenseManager(), selfSigned).Status);
         }

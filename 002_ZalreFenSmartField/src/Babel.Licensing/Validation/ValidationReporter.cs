@@ -41,6 +41,8 @@ internal abstract class ValidationReporter
         byte[] strongNameKey = ByteUtilities.GetPublicKeyOfType(type);
         if (strongNameKey == null)
             throw LicenseErrors.AssemblyNotSigned.ToException(null);
+        if (documentProvider is XmlDigitalSignature)
+            return RSASignature.FromStrongNamePublicKey(strongNameKey).ToXmlDigitalSignature();
         if (!(documentProvider is RSASignature))
             throw LicenseErrors.InvalidSignature.ToException(null);
 

@@ -99,6 +99,10 @@ namespace Babel.Licensing
             {
                 ValidationReporter.CheckSignatureProvider(sp, type);
 
+                XmlDigitalSignature xmlSigner = sp as XmlDigitalSignature;
+                if (xmlSigner != null)
+                    xmlSigner.LoadXml(xml);
+
                 byte[] buf = new XmlCanonicalizer().Canonicalize(xml);
 
                 if (!sp.VerifyData(buf, document.SignatureValue))

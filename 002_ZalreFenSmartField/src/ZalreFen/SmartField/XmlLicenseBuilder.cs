@@ -356,7 +356,10 @@ namespace Babel.Licensing
 
             if (signer is XmlDigitalSignature)
             {
-                return ((XmlDigitalSignature)signer).VerifySignature();
+                // Load the text being validated: a parsed one carries its signature, a just signed one gets the signer's
+                XmlDigitalSignature xmlSigner = (XmlDigitalSignature)signer;
+                xmlSigner.LoadXml((SignedLicenseDocument.FindSignature(xml.Root) != null ? xml : this.SaveToDocument(true)).ToString());
+                return xmlSigner.VerifySignature();
             }
 
             // Get the Signature

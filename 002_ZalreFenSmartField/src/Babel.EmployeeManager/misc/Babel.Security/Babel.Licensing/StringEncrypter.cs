@@ -10,7 +10,7 @@ namespace Babel.Licensing
         {
             if (password == null) throw new ArgumentNullException("password");
             var hasher = new GuidHasher(0);
-            hasher.Hash(Encoding.UTF8.GetBytes(password), 0, password.Length);
+            hasher.Hash(Encoding.UTF8.GetBytes(password), 0, Encoding.UTF8.GetByteCount(password));
 
             return cipher.EncryptToBase64(self, hasher.Digest);
         }
@@ -27,7 +27,7 @@ namespace Babel.Licensing
         {
             if (password == null) throw new ArgumentNullException("password");
             var hasher = new GuidHasher(0);
-            hasher.Hash(Encoding.UTF8.GetBytes(password), 0, password.Length);
+            hasher.Hash(Encoding.UTF8.GetBytes(password), 0, Encoding.UTF8.GetByteCount(password));
 
             return cipher.DecryptFromBase64(self, hasher.Digest);
         }
