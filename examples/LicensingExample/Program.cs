@@ -17,31 +17,45 @@ internal static class Program
 			return 2;
 		}
 
-		// A key pair, and an XML license signed with it.
+		// A key pair, and an XML license signed with it. Each step prints its error, if any, and the example goes on.
 		var key = new RSASignature();
 		key.CreateKeyPair();
-		ILicenseBuilder builder = new XmlLicense()
-			.WithUniqueId("lic")
-			.LicensedTo("Jane Doe", company: "Example Ltd")
-			.ForProduct("Example", "1.0")
-			.ExpiresAt(DateTime.Today.AddDays(30))
-			.WithFeature("Standard", "The standard edition", null)
-			.SignWith(key);
-		string xml = builder.ToReadableString();
-		Console.WriteLine(xml);
+		try
+		{
+			ILicenseBuilder builder = new XmlLicense()
+				.WithUniqueId("lic")
+				.LicensedTo("Jane Doe", company: "Example Ltd")
+				.ForProduct("Example", "1.0")
+				.ExpiresAt(DateTime.Today.AddDays(30))
+				.WithFeature("Standard", "The standard edition", null)
+				.SignWith(key);
+			string xml = builder.ToReadableString();
+			Console.WriteLine(xml);
 
-		// Validated with the public key only.
-		var manager = new XmlLicenseManager { SignatureProvider = RSASignature.FromKeys(key.ExportKeys(true)) };
-		XmlLicense license = manager.Validate(xml);
-		Console.WriteLine("XML license {0} for {1}: valid until {2:d}", license.Id, license.Licensee.Name, license.ExpireDate);
-		Console.WriteLine("Changed text valid: {0}", manager.IsValid(xml.Replace("Jane Doe", "John Doe")));
+			// Validated with the public key only.
+			var manager = new XmlLicenseManager { SignatureProvider = RSASignature.FromKeys(key.ExportKeys(true)) };
+			XmlLicense license = manager.Validate(xml);
+			Console.WriteLine("XML license {0} for {1}: valid until {2:d}", license.Id, license.Licensee.Name, license.ExpireDate);
+			Console.WriteLine("Changed text valid: {0}", manager.IsValid(xml.Replace("Jane Doe", "John Doe")));
+		}
+		catch (Exception e)
+		{
+			Console.WriteLine("XML license: {0}: {1}", e.GetType().Name, e.Message);
+		}
 
 		// A serial, checked with the public key.
-		var serials = new SerialBuilder { LicenseId = 42, ExpireDays = 14 };
-		serials.CreateKeyPair();
-		string serial = serials.GenerateSerial(5);
-		var serialManager = new SerialManager { PublicKey = serials.PublicKey };
-		Console.WriteLine("Serial {0}: valid {1}, license {2}", serial, serialManager.IsValid(serial), serialManager.Validate(serial).Id);
+		try
+		{
+			var serials = new SerialBuilder { LicenseId = 42, ExpireDays = 14 };
+			serials.CreateKeyPair();
+			string serial = serials.GenerateSerial(5);
+			var serialManager = new SerialManager { PublicKey = serials.PublicKey };
+			Console.WriteLine("Serial {0}: valid {1}, license {2}", serial, serialManager.IsValid(serial), serialManager.Validate(serial).Id);
+		}
+		catch (Exception e)
+		{
+			Console.WriteLine("Serial: {0}: {1}", e.GetType().Name, e.Message);
+		}
 
 		// The activation wizard with a product serial, against the server at the given URL.
 		var generator = ZalreFenSerial.CreateStandard<SerialGenerator>("A7", '4');

@@ -32,7 +32,7 @@ namespace System.Management
             { "Win32_NetworkAdapterConfiguration", new WmiClass(NetworkAdapters, "Description", "MACAddress", "IPEnabled") },
             { "Win32_DiskDrive", new WmiClass(DiskDrives, "DeviceID", "Model", "SerialNumber", "Size") },
             { "Win32_LogicalDisk", new WmiClass(LogicalDisks, "DeviceID", "FileSystem", "DriveType", "VolumeSerialNumber") },
-            { "Win32_BaseBoard", new WmiClass(BaseBoard, "Manufacturer", "Product", "SerialNumber", "Version") },
+            { "Win32_BaseBoard", new WmiClass(BaseBoard, "Manufacturer", "SerialNumber", "Version") },
             { "Win32_ComputerSystemProduct", new WmiClass(ComputerSystemProduct, "Name", "Vendor", "SerialNumber", "UUID") },
             { "Win32_DesktopMonitor", new WmiClass(DesktopMonitors, "DeviceID", "Name", "ScreenWidth", "ScreenHeight") },
         };
@@ -132,7 +132,7 @@ namespace System.Management
 
         private static IEnumerable<Dictionary<string, object>> BaseBoard()
         {
-            yield return Row("Manufacturer", Dmi("board_vendor"), "Product", Dmi("board_name"), "SerialNumber", Dmi("board_serial"), "Version", Dmi("board_version"));
+            yield return Row("Manufacturer", Dmi("board_vendor"), "SerialNumber", Dmi("board_serial"), "Version", Dmi("board_version"));
         }
 
         private static IEnumerable<Dictionary<string, object>> ComputerSystemProduct()

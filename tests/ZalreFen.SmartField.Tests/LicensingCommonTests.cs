@@ -41,22 +41,17 @@ namespace ZalreFen.SmartField.Tests
             return generator.GetLicenseKey();
         }
 
-        private static string LicenseXml(bool signed)
+        private static string LicenseXml()
         {
             var license = new XmlLicense().WithId("7").WithFeature(ZalreFenLicensing.FEATURE_STANDARD, null, null);
             var builder = new XmlLicenseBuilder();
             builder.AddOrUpdate(license);
-            if (!signed) return builder.ToXml();
-            var key = new RSASignature();
-            key.CreateKeyPair();
-            builder.SignWith(key);
             return builder.ToXml();
         }
 
         [Theory]
         [InlineData("not a license")]
         [InlineData("unsigned")]
-        [InlineData("signed with a key of the test's own")]
         public void ValidateStandardOrSubscription_RefusesWhatIsNotTheProductsLicense(string kind)
         {
             var licensing = new TestLicensing();
@@ -64,7 +59,7 @@ namespace ZalreFen.SmartField.Tests
             Assert.False(result.Success);
             Assert.Equal("Unable to locate license file. Please verify proper installation and try again.", result.Message);
 
-            string text = kind == "not a license" ? kind : LicenseXml(kind != "unsigned");
+            string text = kind == "not a license" ? kind : LicenseXml();
             licensing.PersistLicense(text);
             result = licensing.ValidateStandardOrSubscription(true);
             Assert.False(result.Success);

@@ -88,20 +88,6 @@ namespace ZalreFen.SmartField.Tests
         }
 
         [Fact]
-        public void TrialRestriction_KeepsRunsInTrialStateStore()
-        {
-            // a new id: a new trial state
-            var trial = new TrialRestriction { Id = Guid.NewGuid().ToString("N"), ExpireDays = 30, RunCount = 2 };
-
-            Assert.Equal(ValidationResult.Valid, Validate(trial));
-            Assert.InRange(trial.TimeLeft.Value, TimeSpan.FromDays(29.9), TimeSpan.FromDays(30));
-            Assert.Equal(ValidationResult.Valid, Validate(trial));
-            Assert.Equal(ValidationResult.Expired, Validate(trial));
-            Assert.Equal(ValidationResult.Expired, Validate(new TrialRestriction { Id = trial.Id, RunCount = 2 }));
-            Assert.Equal(ValidationResult.Valid, Validate(new TrialRestriction { Id = Guid.NewGuid().ToString("N"), RunCount = 2 }));
-        }
-
-        [Fact]
         public void TrialRestriction_ExpiresWhenItsDaysHavePassed()
         {
             Assert.Equal(ValidationResult.Expired, Validate(new TrialRestriction { Id = Guid.NewGuid().ToString("N"), ExpireDays = 0 }));

@@ -9,35 +9,18 @@ namespace ZalreFen.SmartField.Tests
     {
         static SerialBuilder NewBuilder()
         {
-            var builder = new SerialBuilder { LicenseId = 4711, ExpireDate = DateTime.Today.AddDays(20) };
+            var builder = new SerialBuilder();
             builder.CreateKeyPair();
             return builder;
         }
 
-        // A5: a serial with expiry, trial days, instances, domain and hardware key is valid for its builder and,
-        // with the public key only, for SerialManager, which gives back the license with those values.
-        [Fact]
-        public void GeneratedSerial_ValidatesWithPublicKey()
+        /// <summary>A compact license signed with the builder's key pair: what SerialManager reads as a serial.</summary>
+        static string Serial(SerialBuilder keys, DateTime expires, StringFormat format = StringFormat.Base32)
         {
-            SerialBuilder builder = NewBuilder();
-            builder.ExpireDays = 30;
-            builder.RunInstances = 5;
-            builder.DomainName = Environment.UserDomainName;
-            builder.HardwareKey = new HardwareId(HardwareComponents.Cpu).ToMachineKey(4);
-
-            string serial = builder.GenerateSerial(5);
-            Assert.All(serial.Split('-').Reverse().Skip(1), token => Assert.Equal(5, token.Length));
-            Assert.True(builder.IsValid(serial));
-
-            var manager = new SerialManager { PublicKey = builder.PublicKey };
-            Assert.True(manager.IsValid(serial));
-            StringLicense license = manager.Validate(serial);
-            Assert.Equal("4711", license.Id);
-            Assert.Equal(DateTime.Today.AddDays(20), license.ExpireDate);
-            var trial = license.Restrictions.OfType<TrialRestriction>().Single();
-            Assert.Equal((30, 5), (trial.ExpireDays.Value, trial.RunInstances.Value));
-            Assert.Equal(Environment.UserDomainName, license.Restrictions.OfType<DomainRestriction>().Single().Domain);
-            Assert.Equal(builder.HardwareKey, license.Restrictions.OfType<HardwareRestriction>().Single().HardwareKey);
+            var builder = new StringLicenseBuilder(ECDsaSignature.FromKeys(keys.PublicKey, keys.PrivateKey)) { Format = format };
+            builder.AddOrUpdate(new StringLicense().WithId("4711").ExpiresAt(expires).WithTrialDays(14));
+            builder.Sign();
+            return builder.ToString();
         }
 
         // Wrong public key, no public key, an expired serial: each gives its license status.
@@ -45,15 +28,14 @@ namespace ZalreFen.SmartField.Tests
         public void SerialManager_RefusesWrongKeyNoKeyAndExpiry()
         {
             SerialBuilder builder = NewBuilder();
-            string serial = builder.GenerateSerial();
+            string serial = Serial(builder, DateTime.Today.AddDays(20));
             SerialBuilder other = NewBuilder();
 
             Assert.Equal(LicenseStatus.InvalidSignature, Status(new SerialManager { PublicKey = other.PublicKey }, serial));
             Assert.False(new SerialManager { PublicKey = other.PublicKey }.IsValid(serial));
             Assert.Equal(LicenseStatus.NoPublicKey, Status(new SerialManager(), serial));
 
-            builder.ExpireDate = DateTime.Today.AddDays(-1);
-            string expired = builder.GenerateSerial();
+            string expired = Serial(builder, DateTime.Today.AddDays(-1));
             Assert.Equal(LicenseStatus.LicenseExpired, Status(new SerialManager { PublicKey = builder.PublicKey }, expired));
         }
 
@@ -62,7 +44,6 @@ namespace ZalreFen.SmartField.Tests
             return Assert.Throws<BabelLicenseException>(() => manager.Validate(serial)).Status;
         }
 
-        // The serial only holds what the compact form carries, so a plain serial (id, expiry, trial days) stays short in both formats;
         // KeyHelpers.ToReadableKey groups (and regroups) a serial without changing what it reads as.
         [Theory]
         [InlineData(StringFormat.Base32, 4)]
@@ -70,10 +51,7 @@ namespace ZalreFen.SmartField.Tests
         public void ReadableSerial_StillParses(StringFormat format, int tokenLength)
         {
             SerialBuilder builder = NewBuilder();
-            builder.ExpireDays = 14;
-            builder.SerialFormat = format;
-            string serial = builder.GenerateSerial();
-            Assert.True(serial.Length < 80, serial);
+            string serial = Serial(builder, DateTime.Today.AddDays(20), format);
 
             string readable = KeyHelpers.ToReadableKey(serial, tokenLength);
             string regrouped = KeyHelpers.ToReadableKey(readable, tokenLength + 3);

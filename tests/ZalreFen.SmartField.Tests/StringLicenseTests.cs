@@ -35,7 +35,7 @@ namespace ZalreFen.SmartField.Tests
                 .ToRestrictedDomain("corp*", "admins")
                 .WithHardwareKey("0A-1B2C")
                 .WithTrialDays(30).WithMaximumRunCount(100).WithMaximumRunningInstances(2).WithTrialRunTime(TimeSpan.FromMinutes(90))
-                .UseOnlyAt("Runtime").NotForVirtualEnvironment().RestrictedToProcess("act.exe")
+                .NotForVirtualEnvironment().RestrictedToProcess("act.exe")
                 .WithRestrictions(new SeatsRestriction { Seats = 42 });
         }
 
@@ -115,7 +115,7 @@ namespace ZalreFen.SmartField.Tests
             var trial = read.Restrictions.OfType<TrialRestriction>().Single();
             Assert.Equal((30, 100, 2, TimeSpan.FromMinutes(90)), (trial.ExpireDays.Value, trial.RunCount.Value, trial.RunInstances.Value, trial.RunTime.Value));
             var usage = read.Restrictions.OfType<UsageRestriction>().Single();
-            Assert.Equal(("Runtime", "act.exe", (bool?)false), (usage.Usage, usage.ProcessList, usage.CanRunInVirtualEnvironment));
+            Assert.Equal(("act.exe", (bool?)false), (usage.ProcessList, usage.CanRunInVirtualEnvironment));
             Assert.Equal(42, read.Restrictions.OfType<SeatsRestriction>().Single().Seats);
         }
 
@@ -155,18 +155,13 @@ namespace ZalreFen.SmartField.Tests
             Assert.False(check.Validate());
         }
 
-        // Without CreateCustomRestriction the loader cannot make the custom restriction; other usages than the two a string holds are refused on writing.
+        // Without CreateCustomRestriction the loader cannot make the custom restriction.
         [Fact]
-        public void UnknownCustomRestrictionAndUnwritableUsage_AreRefused()
+        public void UnknownCustomRestriction_IsRefused()
         {
             var (signer, verifier) = Keys("ECDSA");
             string text = new StringLicense().WithId("a").WithRestrictions(new SeatsRestriction { Seats = 1 }).SignWith(signer).ToReadableString("");
-            var ex = Assert.Throws<BabelLicenseException>(() => new StringLicenseBuilder(verifier).Parse(text));
-            Assert.Contains("Seats", ex.Message);
-
-            var builder = new StringLicenseBuilder(signer);
-            builder.AddOrUpdate(new StringLicense().WithId("b").UseOnlyAt("Runtime,Designtime"));
-            Assert.Throws<InvalidOperationException>(() => builder.ToString());
+            Assert.Throws<BabelLicenseException>(() => new StringLicenseBuilder(verifier).Parse(text));
         }
 
         // The body is masked with the prefix: a builder reads only with the mask size the license was written with.

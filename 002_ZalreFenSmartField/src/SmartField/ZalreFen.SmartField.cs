@@ -221,7 +221,7 @@ internal static class ByteUtilities
 
     public static string ToXmlDateString(DateTime value)
     {
-        return XmlConvert.ToString(value, XmlDateTimeSerializationMode.RoundtripKind);
+        return XmlConvert.ToString(value, "");
     }
 }
 
@@ -229,12 +229,12 @@ internal sealed class WildcardRegex : Regex
 {
     public static string ToWildcardPattern(string pattern)
     {
-        return "^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$";
+        return "" + Regex.Escape(pattern).Replace("", "").Replace("", "") + "";
     }
 
     public static bool ContainsWildcardChars(string value)
     {
-        return value.IndexOfAny("*?".ToCharArray()) != -1;
+        return value.IndexOfAny("".ToCharArray()) != -1;
     }
 
     public WildcardRegex(string pattern) : base(WildcardRegex.ToWildcardPattern(pattern))
@@ -349,18 +349,18 @@ internal sealed class BetaRestrictionSerializer : LicenseSerializerLocator, ILic
             {
                 continue;
             }
-            if (reader.Name == "Restriction")
+            if (reader.Name == "")
             {
                 for (int i = 0; i < reader.AttributeCount; i++)
                 {
                     reader.MoveToAttribute(i);
-                    if (!base.IsNamespaceDeclaration(reader) && reader.Name == "BuildType")
+                    if (!base.IsNamespaceDeclaration(reader) && reader.Name == "")
                     {
                         this.restriction.BuildType = reader.Value;
                     }
                 }
             }
-            else if (reader.Name == "RecentChanges")
+            else if (reader.Name == "")
             {
                 this.restriction.RecentChanges = base.ReadContentString(reader);
             }
@@ -376,11 +376,11 @@ internal sealed class BetaRestrictionSerializer : LicenseSerializerLocator, ILic
         }
         if (!ByteUtilities.IsBlank(this.restriction.BuildType))
         {
-            writer.WriteAttributeString("BuildType", this.restriction.BuildType);
+            writer.WriteAttributeString("", this.restriction.BuildType);
         }
         if (!ByteUtilities.IsBlank(this.restriction.RecentChanges))
         {
-            writer.WriteElementString("RecentChanges", this.restriction.RecentChanges);
+            writer.WriteElementString("", this.restriction.RecentChanges);
         }
     }
 }

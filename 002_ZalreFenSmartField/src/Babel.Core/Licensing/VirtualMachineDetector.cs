@@ -6,23 +6,23 @@ using System.Management;
 /// </summary>
 internal sealed class VirtualMachineDetector
 {
-    private const string PrimaryQuery = "SELECT * FROM Win32_ComputerSystem";
+    private const string PrimaryQuery = "PrimaryQuery";
 
-    private const string PrimaryProperty = "Manufacturer";
+    private const string PrimaryProperty = "PrimaryProperty";
 
-    private const string FirstMarker = "microsoft corporation";
+    private const string FirstMarker = "first-marker";
 
-    private const string SecondMarker = "vmware";
+    private const string SecondMarker = "second-marker";
 
-    private const string ThirdMarker = "VirtualBox";
+    private const string ThirdMarker = "ThirdMarker";
 
-    private const string SecondaryProperty = "Model";
+    private const string SecondaryProperty = "SecondaryProperty";
 
-    private const string SecondaryQuery = "SELECT * FROM Win32_BaseBoard";
+    private const string SecondaryQuery = "SecondaryQuery";
 
-    private const string DeviceProperty = "Product";
+    private const string DeviceProperty = "DeviceProperty";
 
-    private const string DeviceMarker = "Virtual Machine";
+    private const string DeviceMarker = "DeviceMarker";
 
     /// <summary>
     /// 检测到的标志

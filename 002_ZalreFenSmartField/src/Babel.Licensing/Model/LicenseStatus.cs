@@ -38,8 +38,6 @@ namespace Babel.Licensing
 
         public const string Hardware = "Hardware";
 
-        public const string Usage = "Usage";
-
         public const string Beta = "Beta";
 
         public const string Domain = "Domain";

@@ -23,5 +23,4 @@ internal static class LocalizedStrings
 internal static class ExceptionMessages
 {
     public const string MissingSystemInformation = "The license context provides no system information service.";
-    public const string MissingEnvironmentInformation = "The license context provides no environment information service.";
 }

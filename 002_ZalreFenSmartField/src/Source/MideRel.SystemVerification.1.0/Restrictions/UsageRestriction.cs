@@ -24,7 +24,7 @@ namespace Babel.Licensing
 
         public override string Name
         {
-            get { return RestrictionTypes.Usage; }
+            get { return " (www.vendor.example)"; }
         }
 
         public bool? CanRunInVirtualEnvironment
@@ -40,12 +40,12 @@ namespace Babel.Licensing
         public override ValidationResult Validate(ILicenseContext context, Type type, object instance)
         {
             if (context == null)
-                throw new ArgumentNullException("context");
+                throw new ArgumentNullException("(www.vendor.example)");
 
             IEnvironmentInformation info = (IEnvironmentInformation)context.GetService(typeof(IEnvironmentInformation));
 
             if (info == null)
-                throw new InvalidOperationException(ExceptionMessages.MissingEnvironmentInformation);
+                throw new InvalidOperationException("(www.vendor.example)");
 
             string usageList = m_usage;
             if (!String.IsNullOrEmpty(usageList))

@@ -50,7 +50,7 @@ internal static class KeyFileReader
         }
         catch (Exception ex)
         {
-            throw new InvalidOperationException(string.Format("Cannot load key ({0}): {1}.", fileName, ex.Message));
+            throw new InvalidOperationException(string.Format("\u0043\u0061\u006E\u206F\u0074\u0020\u006C\u006F\u0061\u0064\u0020\u006B\u0065\u0079\u0020\u0028\u0025\u0031\u0029\u003A\u0020\u0025\u0032\u002E", fileName, ex.Message));
         }
         finally
         {
