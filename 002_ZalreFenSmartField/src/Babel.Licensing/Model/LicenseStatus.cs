@@ -69,13 +69,14 @@ namespace Babel.Properties
     /// <summary>Argument names and signature names shared by the toolkit.</summary>
     internal static class Constants
     {
-        public const string Id36430 = "other";
+        // The numbered constants stand in for hidden strings and hold StringDecoder's placeholder.
+        public const string Id36430 = "(hidden string)";
 
-        public const string Id46250 = "value";
+        public const string Id46250 = "(hidden string)";
 
-        public const string Id49101 = "data";
+        public const string Id49101 = "(hidden string)";
 
-        public const string Id51677 = "name";
+        public const string Id51677 = "(hidden string)";
 
         public const string RSAAlgorithmName = "RSA";
 
