@@ -318,7 +318,7 @@ internal static class NativeMethods
 		StringBuilder stringBuilder = new StringBuilder(512);
 		if (FormatMessage(12800, IntPtr.Zero, error, 0, stringBuilder, stringBuilder.Capacity, IntPtr.Zero) == 0)
 		{
-			return "0x" + error;
+			return "0x" + error.ToString("X");
 		}
 		return stringBuilder.ToString();
 	}

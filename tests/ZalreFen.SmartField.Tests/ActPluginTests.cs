@@ -34,6 +34,7 @@ namespace ZalreFen.SmartField.Tests
 			this.contacts.Add(this.NewContact("Ada", "Lovelace", "Analytical Engines & Co", " R&D Lead "));
 			this.contacts.Add(this.NewContact("Charles", "Babbage", "Difference Engines", "Inventor"));
 			this.contacts.Add(this.NewContact("Grace", "Hopper", "Compilers", "Admiral"));
+			this.contacts[0].Fields["TBL_CONTACT.USER1", true] = "R&D-7";
 		}
 
 		private Contact NewContact(string first, string last, string company, string title)
@@ -86,6 +87,7 @@ namespace ZalreFen.SmartField.Tests
 		[InlineData("[last(3, Last Name)][upper]", false, false, false, "ACE")]
 		[InlineData("[firstofwords(1, Company)]", false, false, false, "AEC")]
 		[InlineData("[firstofwords(2, Company, 2)][lower]", false, false, false, "anen")]
+		[InlineData("[firstofwords(3, Account Code)]", false, false, true, "RND")]
 		[InlineData("[first(2, First Name)][padleft(5, 0)]", false, false, false, "000Ad")]
 		[InlineData("[first(2, First Name)][padright(4, x)]", false, false, false, "Adxx")]
 		[InlineData("[Company][proper]", false, false, false, "Analyticalenginesco")]

@@ -35,11 +35,18 @@ namespace ZalreFen.SmartField.Tests
                 .ToRestrictedDomain("corp.example", "Admins");
         }
 
-        // CopyFrom clones every part; the copy does not share restrictions or byte arrays.
+        class BlocksRestriction : Restriction
+        {
+            public int[][] Blocks;
+
+            public override string Name => "Blocks";
+        }
+
+        // CopyFrom clones every part; the copy does not share restrictions or byte arrays, and keeps jagged arrays whole.
         [Fact]
         public void CopyFrom_ClonesParts()
         {
-            XmlLicense source = FullLicense();
+            XmlLicense source = FullLicense().WithRestrictions(new BlocksRestriction { Blocks = new[] { new[] { 1, 2 }, new[] { 3 } } });
             XmlLicense copy = new XmlLicense().CopyFrom(source);
 
             Assert.Equal(source.Licensee.Name, copy.Licensee.Name);
@@ -50,6 +57,7 @@ namespace ZalreFen.SmartField.Tests
             BetaRestriction beta = copy.Restrictions.OfType<BetaRestriction>().Single();
             Assert.Equal(source.Restrictions.OfType<BetaRestriction>().Single().Id, beta.Id);
             Assert.Equal(Issued.AddDays(60), beta.ExpireDate);
+            Assert.Equal(new[] { new[] { 1, 2 }, new[] { 3 } }, copy.Restrictions.OfType<BlocksRestriction>().Single().Blocks);
         }
     }
 }

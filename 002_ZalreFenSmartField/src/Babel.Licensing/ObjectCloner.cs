@@ -31,7 +31,7 @@ internal static class ObjectCloner {
 			return source;
 		}
 		else if(type.IsArray == true) {
-			Type arrayType = Type.GetType(type.FullName.Replace("[]", String.Empty));
+			Type arrayType = type.GetElementType();
 			Array sourceArray = (source as Array);
 			Array cloneArray = Array.CreateInstance(arrayType, sourceArray.Length);
 			for(Int32 i = 0; i < sourceArray.Length; i++) {

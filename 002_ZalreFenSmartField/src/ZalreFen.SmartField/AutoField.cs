@@ -467,6 +467,16 @@ namespace ZalreFen.SmartField
 
                     if (onlyOneWord)
                     {
+                        if (this.ReplaceAmpersandWithN)
+                        {
+                            wordArray[0] = wordArray[0].Replace("&", "N");
+                        }
+
+                        if (!this.AllowNonAlphaNumeric)
+                        {
+                            wordArray[0] = RegexAlphaNumericClean.Replace(wordArray[0], "");
+                        }
+
                         returnValue = wordArray[0].Substring(0, Math.Min(maxLength, wordArray[0].Length));
                     }
                     else
@@ -728,7 +738,7 @@ namespace ZalreFen.SmartField
                     try
                     {
                         command.Connection.Open();
-                        string columnName = cmdText.Replace("'", "''").Replace("\n", "").Replace("\r", "").Trim().Replace("]", "]]");
+                        string columnName = cmdText.Replace("\n", "").Replace("\r", "").Trim().Replace("]", "]]");
                         command.CommandText = string.Format("SELECT [{0}] FROM [dp3].[v_SmartField]", columnName);
                         returnValue = command.ExecuteScalar().ToString();
                     }

@@ -272,9 +272,13 @@ internal sealed class StreamBinaryReader : IDisposable
 		int num3 = num2 / 8;
 		int num4 = (num2 % 8 == 0) ? 0 : 1;
 		int num5 = num3 + num4;
-		if (this.stream.Read(this.buffer, (flag ? 1 : 0), num5) != num5)
+		for (int read = 0, got; read < num5; read += got)
 		{
-			ThrowEndOfStream();
+			got = this.stream.Read(this.buffer, (flag ? 1 : 0) + read, num5 - read);
+			if (got <= 0)
+			{
+				ThrowEndOfStream();
+			}
 		}
 	}
 

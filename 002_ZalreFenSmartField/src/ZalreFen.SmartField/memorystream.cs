@@ -169,7 +169,9 @@ internal sealed class StructStream : Stream
 			break;
 		}
 
-		return this.mmf.Read(this.position, buffer, offset, count);
+		int read = this.mmf.Read(this.position, buffer, offset, count);
+		this.position += read;
+		return read;
 	}
 
 	/// <summary>
@@ -217,6 +219,7 @@ internal sealed class StructStream : Stream
 		}
 
 		this.mmf.Write(this.position, buffer, offset, count);
+		this.position += count;
 	}
 
 	/// <summary>

@@ -188,7 +188,7 @@ namespace ZalreFen.SmartField
 				var process							  =  Process.Start(startInfo);
 
 				var block							  =  BlockWhileProcessing;
-				if(block)
+				if(block && process != null)
 				{
 					if(BlockTimeoutSeconds > 0)
 					{
@@ -199,6 +199,7 @@ namespace ZalreFen.SmartField
 						process.WaitForExit();
 					}
 				}
+				process?.Dispose();
 			}
 			catch(Exception ex)
 			{

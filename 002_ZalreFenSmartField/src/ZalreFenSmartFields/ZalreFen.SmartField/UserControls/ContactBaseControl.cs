@@ -96,7 +96,8 @@ namespace ZalreFen.SmartField
 			if (bindingManager != null)
 			{
 				bindingManager.PositionChanged += new EventHandler(bindingManager_PositionChanged);
-				bindingManager.ItemChanged += new ItemChangedEventHandler(bindingManager_ItemChanged);
+				if (this._monitoritemaltered)
+					bindingManager.ItemChanged += new ItemChangedEventHandler(bindingManager_ItemChanged);
 			}
 		}
 		protected virtual void UnWireBindingManager(CurrencyManager bindingManager)
@@ -359,7 +360,7 @@ namespace ZalreFen.SmartField
 			MutableEntityFieldDescriptor field = null;
 			try { field = fm.Contacts.GetFieldDescriptor("TBL_CONTACT." + name, true); }
 			catch { }
-			try { field = fm.Contacts.GetFieldDescriptor("TBL_CONTACT." + name.Replace(" ", "_"), true); }
+			try { if (field == null) field = fm.Contacts.GetFieldDescriptor("TBL_CONTACT." + name.Replace(" ", "_"), true); }
 			catch { }
 			try { if (field == null) field = fm.Contacts.GetFieldDescriptor("TBL_CONTACT." + name.Replace(" ", ""), true); }
 			catch { }
@@ -411,7 +412,7 @@ namespace ZalreFen.SmartField
 					}
 				}
 				this._invokeditemchanged = idFromBinding;
-				new System.Threading.Thread(() => DelayInvokeContactChanged(this._invokeditemchanged)).Start();
+				new System.Threading.Thread(() => DelayInvokeContactChanged(idFromBinding)).Start();
 			}
 			finally
 			{
