@@ -617,9 +617,7 @@ namespace ZalreFen.SmartField
 
         private string GetDirectUpperValue(string value)
         {
-            var retVal = value != null;
-
-            if (!retVal)
+            if (value == null)
             {
                 return value;
             }
@@ -629,9 +627,7 @@ namespace ZalreFen.SmartField
 
         private string GetDirectLowerValue(string value)
         {
-            var retVal = value != null;
-
-            if (!retVal)
+            if (value == null)
             {
                 return value;
             }
@@ -641,20 +637,17 @@ namespace ZalreFen.SmartField
 
         private string GetDirectProperValue(string value)
         {
-            var retVal = value != null;
-
-            if (!retVal)
+            if (value == null)
             {
                 return value;
             }
 
-            char[] array = value.ToLower().ToArray();
-            bool flag = array.Length != 0;
+            char[] chars = value.ToLower().ToArray();
 
-            if (flag)
+            if (chars.Length != 0)
             {
-                array[0] = array[0].ToString().ToUpper()[0];
-                value = new string(array);
+                chars[0] = chars[0].ToString().ToUpper()[0];
+                value = new string(chars);
             }
 
             return value;

@@ -1,7 +1,5 @@
-using Act.Framework;
 using System;
 using System.Diagnostics;
-using System.Windows.Forms;
 
 namespace ZalreFen.SmartField
 {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Act.Framework.ComponentModel;
 using Act.Shared.ComponentModel;
 
 namespace ZalreFen.SmartField

@@ -1,12 +1,10 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
 using Act.Framework;
 using Act.Framework.Contacts;
 using Act.Framework.ComponentModel;
-using Act.Shared;
 using Act.Framework.MutableEntities;
 namespace ZalreFen.SmartField
 {
@@ -17,7 +15,7 @@ namespace ZalreFen.SmartField
 		private CurrencyManager _bindingmanager;
 		private bool _wasbound = false;
 		private bool _monitoritemaltered = false;
-		private int _invokingitemchanged = 250;
+		private int _loadlatencymilliseconds = 250;
 		private Guid _invokingitemidchanged = Guid.Empty;
 		private Guid _invokeditemchanged = Guid.Empty;
 		private object _invokeditemchangedlock = new object();
@@ -134,7 +132,7 @@ namespace ZalreFen.SmartField
 			{
 				if (!this._wasbound)
 					return;
-				if (!this.EnableLoadLatency || this._invokingitemchanged == 0)
+				if (!this.EnableLoadLatency || this._loadlatencymilliseconds == 0)
 				{
 					if (this.IsHandleCreated)
 						this.Invoke(new ThreadStart(() => InvokeContactChanged(id)));
@@ -144,7 +142,7 @@ namespace ZalreFen.SmartField
 				else
 				{
 					this._invokingitemidchanged = id;
-					Thread.Sleep(this._invokingitemchanged);
+					Thread.Sleep(this._loadlatencymilliseconds);
 					bool current = (this._invokingitemidchanged == id);
 					if (current)
 					{
@@ -392,7 +390,7 @@ namespace ZalreFen.SmartField
 		{
 			this.BindToListComponent();
 		}
-		private void bindingManager_PositionChanged(object obj, EventArgs e)
+		private void bindingManager_PositionChanged(object sender, EventArgs e)
 		{
 			if (!this.Enabled)
 				return;
