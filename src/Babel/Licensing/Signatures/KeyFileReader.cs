@@ -11,10 +11,10 @@ internal static class KeyFileReader
 
         byte[] keyBlob = ReadKeyFile(keyContainer);
         keyBlob[5] |= 128;
-        return GetPublicKeyFromBlob(keyBlob);
+        return ImportKeyBlob(keyBlob);
     }
 
-    public static RSACryptoServiceProvider GetPublicKey(string keyContainer)
+    public static RSACryptoServiceProvider GetKeyFromContainer(string keyContainer)
     {
         if (keyContainer == null)
             throw new ArgumentNullException("keyContainer");
@@ -29,8 +29,7 @@ internal static class KeyFileReader
 
     public static void DeleteKeyFromContainer(string keyContainer, string providerName, int providerType)
     {
-        RSACryptoServiceProvider provider;
-        provider = new RSACryptoServiceProvider(new CspParameters()
+        RSACryptoServiceProvider provider = new RSACryptoServiceProvider(new CspParameters()
             {
                 KeyContainerName = keyContainer,
                 ProviderName = providerName,
@@ -59,7 +58,7 @@ internal static class KeyFileReader
         }
     }
 
-    private static RSACryptoServiceProvider GetPublicKeyFromBlob(byte[] keyBlob)
+    private static RSACryptoServiceProvider ImportKeyBlob(byte[] keyBlob)
     {
         if (keyBlob == null)
             throw new ArgumentNullException("keyBlob");

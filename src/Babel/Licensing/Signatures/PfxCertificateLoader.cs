@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
-using System.ComponentModel;
 using System.Security.Cryptography;
 using System.IO;
 using System.Security;
@@ -96,7 +95,7 @@ internal sealed class PfxCertificateLoader : IDisposable
         // thirdly a PFX/P12 file which is imported with its password. 
 
         if (!string.IsNullOrEmpty(keyContainer))
-            return KeyFileReader.GetPublicKey(keyContainer); 
+            return KeyFileReader.GetKeyFromContainer(keyContainer); 
 
         if (string.IsNullOrEmpty(keyFile))
             throw new ArgumentException(@"If a store name is specified, a PFX/PKCS#12 or PEM file is required.");
@@ -125,11 +124,11 @@ internal sealed class PfxCertificateLoader : IDisposable
         )
     {
         CryptDataBlob blob = new CryptDataBlob();
-        byte[] buffer = KeyFileReader.ReadKeyFile(keyFile);
+        byte[] pfxData = KeyFileReader.ReadKeyFile(keyFile);
 
-        blob.Size = buffer.Length;
-        blob.Data = Marshal.AllocHGlobal(buffer.Length);
-        Marshal.Copy(buffer, 0, blob.Data, buffer.Length);
+        blob.Size = pfxData.Length;
+        blob.Data = Marshal.AllocHGlobal(pfxData.Length);
+        Marshal.Copy(pfxData, 0, blob.Data, pfxData.Length);
 
         if(PFXIsPFXBlob(ref blob) == false)
             throw new InvalidOperationException(
@@ -137,17 +136,17 @@ internal sealed class PfxCertificateLoader : IDisposable
                 );
 
         IntPtr blobPassword = Marshal.SecureStringToCoTaskMemUnicode(password);
-        IntPtr objectHandle = IntPtr.Zero;
+        IntPtr storeHandle = IntPtr.Zero;
         
         try
         {
-            objectHandle = PFXImportCertStore(
+            storeHandle = PFXImportCertStore(
                 ref blob,
                 blobPassword,
                 CRYPT_EXPORTABLE | CRYPT_USER_KEYSET
                 );
 
-            if(objectHandle == IntPtr.Zero)
+            if(storeHandle == IntPtr.Zero)
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());                
         }
         finally
@@ -160,26 +159,26 @@ internal sealed class PfxCertificateLoader : IDisposable
 
         try
         {
-            while((nextCert = CertEnumCertificatesInStore(objectHandle, 
+            while((nextCert = CertEnumCertificatesInStore(storeHandle, 
                 nextCert)) != IntPtr.Zero)
             {
-                uint objectType = 0;
+                uint propertySize = 0;
                     
                 if(CertGetCertificateContextProperty(nextCert, 
                     CERT_KEY_PROV_INFO_PROP_ID, 
                     IntPtr.Zero, 
-                    ref objectType))
+                    ref propertySize))
                 {
-                    IntPtr lpData = Marshal.AllocHGlobal((int)objectType);
+                    IntPtr propertyData = Marshal.AllocHGlobal((int)propertySize);
                     try
                     {
                         if(CertGetCertificateContextProperty(nextCert, 
                             CERT_KEY_PROV_INFO_PROP_ID, 
-                            lpData, 
-                            ref objectType) == false) continue;
+                            propertyData, 
+                            ref propertySize) == false) continue;
                             CryptKeyProvInfo keyProvInfo = 
                                 (CryptKeyProvInfo)Marshal.
-                                PtrToStructure(lpData, typeof(CryptKeyProvInfo));
+                                PtrToStructure(propertyData, typeof(CryptKeyProvInfo));
 
                         _containerName = keyProvInfo.ContainerName;
                         _providerName = keyProvInfo.ProviderName;
@@ -190,7 +189,7 @@ internal sealed class PfxCertificateLoader : IDisposable
                     }
                     finally
                     {
-                        Marshal.FreeHGlobal(lpData);
+                        Marshal.FreeHGlobal(propertyData);
                     }
                 }
             }
@@ -199,8 +198,8 @@ internal sealed class PfxCertificateLoader : IDisposable
         {
             if(nextCert != IntPtr.Zero)
                 CertFreeCertificateContext(nextCert);
-            if(objectHandle != IntPtr.Zero)
-                CertCloseStore(objectHandle, 0);
+            if(storeHandle != IntPtr.Zero)
+                CertCloseStore(storeHandle, 0);
         }
     }
 
@@ -245,7 +244,7 @@ internal sealed class PfxCertificateLoader : IDisposable
     }
     #endregion
 
-    #region PRIVATE3 DECLARATIONS
+    #region PRIVATE DECLARATIONS
 
     private X509Certificate2 _cert;        
     private string _containerName; 
@@ -260,5 +259,5 @@ internal sealed class PfxCertificateLoader : IDisposable
     private const uint CERT_KEY_PROV_INFO_PROP_ID = 2;
     private const uint CRYPT_EXPORTABLE = 0x00000001;
     private const uint CRYPT_USER_KEYSET = 0x00001000;
-    private static uint RsaKeyAmount = 65537;
+    private static uint DefaultPublicExponent = 65537;
 }

@@ -5,6 +5,7 @@ using Babel.Licensing;
 using SysCrypto = System.Security.Cryptography;
 using SecureString = System.Security.SecureString;
 using Babel.Properties;
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
@@ -16,13 +17,6 @@ using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
-using KeyPairData = Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters;
-using PrivateKeyBlob = Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters;
-using KeyPairBlob = Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
-using CompositeBase = Org.BouncyCastle.Asn1.Asn1Sequence;
-using Expression = Org.BouncyCastle.Asn1.Asn1Object;
-using PemBlock = Org.BouncyCastle.OpenSsl.MiscPemGenerator;
-using RsaKeyConverter = Org.BouncyCastle.Security.DotNetUtilities;
 namespace Babel.Licensing
 {
 	/// <summary>
@@ -43,23 +37,23 @@ namespace Babel.Licensing
 			/// <summary>
 			/// Contains the public key parameters.
 			/// </summary>
-			public KeyPairData PublicKey;
+			public RsaKeyParameters PublicKey;
 
 			/// <summary>
 			/// Contains the private key parameters.
 			/// </summary>
-			public PrivateKeyBlob PrivateKey;
+			public RsaPrivateCrtKeyParameters PrivateKey;
 
 			/// <summary>
 			/// Initializes a new instance of the <see cref="KeyHolder"/> class by
 			/// using the specified parameters.
 			/// </summary>
-			/// <param name="keyPair">A <see cref="KeyPairBlob"/> object that
+			/// <param name="keyPair">A <see cref="AsymmetricCipherKeyPair"/> object that
 			/// specifies the public and private key parameters.</param>
-			public KeyHolder(KeyPairBlob keyPair)
+			public KeyHolder(AsymmetricCipherKeyPair keyPair)
 			{
-				this.PublicKey = ((KeyPairData)keyPair.Public);
-				this.PrivateKey = ((PrivateKeyBlob)keyPair.Private);
+				this.PublicKey = ((RsaKeyParameters)keyPair.Public);
+				this.PrivateKey = ((RsaPrivateCrtKeyParameters)keyPair.Private);
 			}
 
 			/// <summary>
@@ -67,9 +61,9 @@ namespace Babel.Licensing
 			/// using the specified parameters.
 			/// </summary>
 			/// <param name="privateKey">The private key.</param>
-			public KeyHolder(PrivateKeyBlob privateKey)
+			public KeyHolder(RsaPrivateCrtKeyParameters privateKey)
 			{
-				this.PublicKey = new KeyPairData(
+				this.PublicKey = new RsaKeyParameters(
 					false,
 					privateKey.Modulus,
 					privateKey.PublicExponent);
@@ -80,7 +74,7 @@ namespace Babel.Licensing
 			/// Initializes an instance of the <see cref="KeyHolder"/> class.
 			/// </summary>
 			/// <param name="publicKey">The public key.</param>
-			public KeyHolder(KeyPairData publicKey)
+			public KeyHolder(RsaKeyParameters publicKey)
 			{
 				this.PublicKey = publicKey;
 			}
@@ -218,13 +212,13 @@ namespace Babel.Licensing
 			if(publicKey == null)
 				throw new ArgumentNullException("publicKey");
 
-			LicenseFile2 pair = new LicenseFile2(publicKey);
+			StrongNamePublicKey strongNameKey = new StrongNamePublicKey(publicKey);
 
 			return new RSASignature(new
 				KeyHolder(
-				new KeyPairData(false,
-				new BigInteger(1,pair.Modulus),
-				new BigInteger(1,pair.Exponent))));
+				new RsaKeyParameters(false,
+				new BigInteger(1,strongNameKey.Modulus),
+				new BigInteger(1,strongNameKey.Exponent))));
 		}
 
 		/// <summary>
@@ -373,25 +367,25 @@ namespace Babel.Licensing
 
 		private void ReadBinaryKey(BinaryReader reader)
 		{
-			byte[] array = null;
+			byte[] keyMaterial = null;
 			int length = reader.ReadInt32();
 			if(length <= 0)
 				return;
 
-			array = reader.ReadBytes(length);
-			ImportPublicKeyMaterial(array);
+			keyMaterial = reader.ReadBytes(length);
+			ImportPublicKeyMaterial(keyMaterial);
 		}
 
 		private void ReadXmlKey(XmlReader reader)
 		{
-			byte[] array = null;
+			byte[] keyMaterial = null;
 			while(reader.Read())
 			{
 				if(reader.NodeType == XmlNodeType.Element &&
 					reader.Name == Constants.RSAElementName)
 				{
-					array = Convert.FromBase64String(reader.ReadElementContentAsString());
-					ImportPublicKeyMaterial(array);
+					keyMaterial = Convert.FromBase64String(reader.ReadElementContentAsString());
+					ImportPublicKeyMaterial(keyMaterial);
 				}
 			}
 		}
@@ -421,8 +415,8 @@ namespace Babel.Licensing
 		{
 			if(!GenerateKeyInfo)
 				return;
-			byte[] array = ExportKeyMaterial(true);
-			writer.WriteElementString(Constants.RSAElementName,Convert.ToBase64String(array));
+			byte[] keyMaterial = ExportKeyMaterial(true);
+			writer.WriteElementString(Constants.RSAElementName,Convert.ToBase64String(keyMaterial));
 		}
 
 		/// <summary>
@@ -468,9 +462,9 @@ namespace Babel.Licensing
 			PemWriter pemWriter = new PemWriter(writer);
 
 			if(publicKeyOnly)
-				pemWriter.WriteObject(new PemBlock(keyPair.PublicKey));
+				pemWriter.WriteObject(new MiscPemGenerator(keyPair.PublicKey));
 			else
-				pemWriter.WriteObject(new PemBlock(keyPair.PrivateKey));
+				pemWriter.WriteObject(new MiscPemGenerator(keyPair.PrivateKey));
 		}
 
 		/// <summary>
@@ -502,8 +496,8 @@ namespace Babel.Licensing
 				throw new ArgumentNullException("rsaKey");
 			try
 			{
-				byte[] buffer = Convert.FromBase64String(rsaKey);
-				ImportKeyMaterial(buffer);
+				byte[] keyMaterial = Convert.FromBase64String(rsaKey);
+				ImportKeyMaterial(keyMaterial);
 			}
 			catch(Exception)
 			{
@@ -522,11 +516,11 @@ namespace Babel.Licensing
 
 			try
 			{
-				this.keyPair = new KeyHolder(RsaKeyConverter.GetRsaKeyPair(rsa));
+				this.keyPair = new KeyHolder(DotNetUtilities.GetRsaKeyPair(rsa));
 			}
 			catch(SysCrypto.CryptographicException)
 			{
-				this.keyPair = new KeyHolder(RsaKeyConverter.GetRsaPublicKey(rsa));
+				this.keyPair = new KeyHolder(DotNetUtilities.GetRsaPublicKey(rsa));
 			}
 
 			this.keySize = rsa.KeySize;
@@ -542,9 +536,9 @@ namespace Babel.Licensing
 			ValidateKeyState();
 
 			if(this.keyPair.PrivateKey == null)
-				return RsaKeyConverter.ToRSA(keyPair.PublicKey);
+				return DotNetUtilities.ToRSA(keyPair.PublicKey);
 
-			return RsaKeyConverter.ToRSA(keyPair.PrivateKey);
+			return DotNetUtilities.ToRSA(keyPair.PrivateKey);
 		}
 
 		/// <summary>
@@ -561,9 +555,9 @@ namespace Babel.Licensing
 			if(keyFile == null)
 				throw new ArgumentNullException("keyFile");
 
-			using(PfxCertificateLoader pemFile = new PfxCertificateLoader())
+			using(PfxCertificateLoader loader = new PfxCertificateLoader())
 			{
-				return new RSASignature((SysCrypto.RSA)pemFile.GetRsaProvider(keyFile, null, password));
+				return new RSASignature((SysCrypto.RSA)loader.GetRsaProvider(keyFile, null, password));
 			}
 		}
 
@@ -581,8 +575,8 @@ namespace Babel.Licensing
 			if(container == null)
 				throw new ArgumentNullException("container");
 
-			using(PfxCertificateLoader pemFile = new PfxCertificateLoader())
-				return new RSASignature((SysCrypto.RSA)pemFile.GetRsaProvider(null, container, null));
+			using(PfxCertificateLoader loader = new PfxCertificateLoader())
+				return new RSASignature((SysCrypto.RSA)loader.GetRsaProvider(null, container, null));
 		}
 
 		private void ImportKeyMaterial(byte[] materialBlob)
@@ -599,7 +593,7 @@ namespace Babel.Licensing
 
 		private void ImportPublicKeyMaterial(byte[] materialBlob)
 		{
-			KeyPairData key = (KeyPairData)PublicKeyFactory.CreateKey(materialBlob);
+			RsaKeyParameters key = (RsaKeyParameters)PublicKeyFactory.CreateKey(materialBlob);
 			keyPair = new KeyHolder(key);
 			keySize = keyPair.GetKeySize();
 		}
@@ -607,11 +601,11 @@ namespace Babel.Licensing
 		private void ImportPrivateKeyMaterial(byte[] materialBlob)
 		{
 			AsymmetricKeyParameter publicKey, privateKey;
-			CompositeBase sequence = (CompositeBase)Expression.FromByteArray(materialBlob);
+			Asn1Sequence sequence = (Asn1Sequence)Asn1Object.FromByteArray(materialBlob);
 			if(sequence.Count != 9)
 				throw new InvalidOperationException("The key material is invalid.");
 			RsaPrivateKeyStructure structure = new RsaPrivateKeyStructure(sequence);
-			privateKey = new PrivateKeyBlob(
+			privateKey = new RsaPrivateCrtKeyParameters(
 				structure.Modulus,
 				structure.PublicExponent,
 				structure.PrivateExponent,
@@ -620,8 +614,8 @@ namespace Babel.Licensing
 				structure.Exponent1,
 				structure.Exponent2,
 				structure.Coefficient);
-			publicKey = new KeyPairData(false, structure.Modulus, structure.PublicExponent);
-			keyPair = new KeyHolder(new KeyPairBlob(publicKey, privateKey));
+			publicKey = new RsaKeyParameters(false, structure.Modulus, structure.PublicExponent);
+			keyPair = new KeyHolder(new AsymmetricCipherKeyPair(publicKey, privateKey));
 			keySize = keyPair.GetKeySize();
 		}
 

@@ -1,26 +1,23 @@
 using System;
-using System.Security.Cryptography;
 using System.IO;
-using System.Security;
-using System.Security.Cryptography.X509Certificates;
 
 /// <summary>
 /// Parse / Read or write an RSA public key blob.  
 /// </summary>
-internal sealed class LicenseFile2 
+internal sealed class StrongNamePublicKey 
 {                        
     /// <summary>
     /// Load the public key blob.
     /// </summary>
-    /// <param name="pkcs8"></param>
-    public LicenseFile2(   
-        byte[] pkcs8
+    /// <param name="keyBlob"></param>
+    public StrongNamePublicKey(   
+        byte[] keyBlob
         )
     {
-        ReadPkcs8(new BinaryReader(new MemoryStream(pkcs8)));
+        ReadKeyBlob(new BinaryReader(new MemoryStream(keyBlob)));
     }
 
-    public LicenseFile2()
+    public StrongNamePublicKey()
     {
     }
     
@@ -44,11 +41,11 @@ internal sealed class LicenseFile2
     /// Parse the binary data into the structure. 
     /// </summary>
     /// <param name="reader"></param>
-    private  void ReadPkcs8(BinaryReader reader)
+    private  void ReadKeyBlob(BinaryReader reader)
     {
         try
         {
-            _version = reader.ReadUInt32(); 
+            _signatureAlgorithm = reader.ReadUInt32(); 
             _hashAlgorithm = reader.ReadUInt32();
             reader.ReadInt32();
 
@@ -71,9 +68,9 @@ internal sealed class LicenseFile2
             _exponent = ByteUtilities.ReadReversedBytes(reader, 4); 
             _modulus = ByteUtilities.ReadReversedBytes(reader, (int)(keyLength / 8));
         }
-        catch(IOException p)
+        catch(IOException ex)
         {
-            throw new InvalidOperationException("Error reading Salar PKCS#8 Key from the file.", p);
+            throw new InvalidOperationException("Error reading Salar PKCS#8 Key from the file.", ex);
         }
     }
 
@@ -84,7 +81,7 @@ internal sealed class LicenseFile2
     public byte[] Serialize()
     {
         return Encode(
-                    _version, 
+                    _signatureAlgorithm, 
                     _hashAlgorithm, 
                     _modulus,                     
                     _exponent
@@ -94,35 +91,35 @@ internal sealed class LicenseFile2
     /// <summary>
     /// Write out the key blob. 
     /// </summary>
-    /// <param name="version"></param>
+    /// <param name="signatureAlgorithm"></param>
     /// <param name="hashAlgorithm"></param>
-    /// <param name="module"></param>        
+    /// <param name="modulus"></param>        
     /// <param name="exponent"></param>
     /// <returns></returns>
     internal static byte[] Encode(
-        uint version, 
+        uint signatureAlgorithm, 
         uint hashAlgorithm, 
-        byte[] module,                    
+        byte[] modulus,                    
         byte[] exponent
         )
     {
-        if(version != 0x2400)
+        if(signatureAlgorithm != 0x2400)
             throw new ArgumentException(@"Wrong key version.");
 
         MemoryStream memory = new MemoryStream();
         BinaryWriter writer = new BinaryWriter(memory);
 
-        writer.Write(version);
+        writer.Write(signatureAlgorithm);
         writer.Write(hashAlgorithm);
         
         //How many bytes to follow.
-        writer.Write(20 + module.Length); 
+        writer.Write(20 + modulus.Length); 
         writer.Write((byte)0x06);
         writer.Write((byte)0x02);
         writer.Write((ushort)0x00);     
-        writer.Write(version);
+        writer.Write(signatureAlgorithm);
         writer.Write(0x31415352u);
-        writer.Write(module.Length * 8);
+        writer.Write(modulus.Length * 8);
         
         ByteUtilities.WriteReversedBytes(
             writer, 
@@ -131,7 +128,7 @@ internal sealed class LicenseFile2
 
         ByteUtilities.WriteReversedBytes(
             writer, 
-            module
+            modulus
             );
 
         return memory.ToArray();
@@ -148,7 +145,7 @@ internal sealed class LicenseFile2
 
     #region PRIVATE DECLARATIONS
 
-    private uint _version;                   //Signature algorithm.
+    private uint _signatureAlgorithm;        //Signature algorithm.
     private uint _hashAlgorithm;             //Hash algorithm.
     private byte[] _modulus;                 //Modulus data. 
     private byte[] _exponent;                //Public exponent. 

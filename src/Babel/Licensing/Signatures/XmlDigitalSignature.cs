@@ -5,10 +5,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using Org.BouncyCastle.OpenSsl;
-using KeyPairData = Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters;
-using KeyPairBlob = Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair;
-using PemBlock = Org.BouncyCastle.OpenSsl.MiscPemGenerator;
-using RsaKeyConverter = Org.BouncyCastle.Security.DotNetUtilities;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 
 namespace Babel.Licensing
 {
@@ -126,14 +125,14 @@ namespace Babel.Licensing
 				throw new InvalidOperationException("RSA is not set.");
 			}
 
-			PemWriter pw = new PemWriter(writer);
+			PemWriter pemWriter = new PemWriter(writer);
 
 			if (publicKeyOnly) {
-				KeyPairData publicKey = RsaKeyConverter.GetRsaPublicKey(rsa);
-				pw.WriteObject(new PemBlock(publicKey));
+				RsaKeyParameters publicKey = DotNetUtilities.GetRsaPublicKey(rsa);
+				pemWriter.WriteObject(new MiscPemGenerator(publicKey));
 			} else {
-				KeyPairBlob keyPair = RsaKeyConverter.GetRsaKeyPair(rsa);
-				pw.WriteObject(new PemBlock(keyPair.Private));
+				AsymmetricCipherKeyPair keyPair = DotNetUtilities.GetRsaKeyPair(rsa);
+				pemWriter.WriteObject(new MiscPemGenerator(keyPair.Private));
 			}
 		}
 
@@ -195,12 +194,12 @@ namespace Babel.Licensing
 				throw new ArgumentException("Not an XML digital signature.");
 			}
 
-			SignedXml s = new SignedXml();
-			s.LoadXml(signature);
+			SignedXml signedXml = new SignedXml();
+			signedXml.LoadXml(signature);
 
-			RSA rsa = GetRsa(s);
+			RSA rsa = GetRsa(signedXml);
 
-			return new XmlDigitalSignature(doc, signature, rsa, s.SignatureValue);
+			return new XmlDigitalSignature(doc, signature, rsa, signedXml.SignatureValue);
 		}
 
 		public static XmlDigitalSignature CreateFromKeyFile(string keyFile, SecureString password = null) {
@@ -208,8 +207,8 @@ namespace Babel.Licensing
 				throw new ArgumentNullException("keyFile");
 			}
 
-			using (PfxCertificateLoader storage = new PfxCertificateLoader()) {
-				return new XmlDigitalSignature((RSA)storage.GetRsaProvider(keyFile, null, password));
+			using (PfxCertificateLoader loader = new PfxCertificateLoader()) {
+				return new XmlDigitalSignature((RSA)loader.GetRsaProvider(keyFile, null, password));
 			}
 		}
 
@@ -218,8 +217,8 @@ namespace Babel.Licensing
 				throw new ArgumentNullException("container");
 			}
 
-			using (PfxCertificateLoader storage = new PfxCertificateLoader()) {
-				return new XmlDigitalSignature((RSA)storage.GetRsaProvider(null, container, null));
+			using (PfxCertificateLoader loader = new PfxCertificateLoader()) {
+				return new XmlDigitalSignature((RSA)loader.GetRsaProvider(null, container, null));
 			}
 		}
 
@@ -243,10 +242,10 @@ namespace Babel.Licensing
 				return;
 			}
 
-			SignedXml s = new SignedXml();
-			s.LoadXml(signature);
+			SignedXml signedXml = new SignedXml();
+			signedXml.LoadXml(signature);
 
-			this.rsa = this.rsa ?? GetRsa(s);
+			this.rsa = this.rsa ?? GetRsa(signedXml);
 		}
 
 		public void Sign() {
@@ -262,9 +261,9 @@ namespace Babel.Licensing
 				return false;
 			}
 
-			SignedXml sx = new SignedXml(doc);
-			sx.LoadXml(sig);
-			return sx.CheckSignature(rsa);
+			SignedXml signedXml = new SignedXml(doc);
+			signedXml.LoadXml(sig);
+			return signedXml.CheckSignature(rsa);
 		}
 
 		public void WriteXml(XmlWriter writer) {
@@ -304,31 +303,31 @@ namespace Babel.Licensing
 		private XmlElement CreateSignature(XmlElement doc, string xPath) {
 			RSA rsa = this.RequireRSA();
 
-			SignedXml sx = new SignedXml(doc);
-			sx.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
-			sx.SigningKey = rsa;
+			SignedXml signedXml = new SignedXml(doc);
+			signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
+			signedXml.SigningKey = rsa;
 
-			Reference r = new Reference();
-			r.Uri = "";
+			Reference reference = new Reference();
+			reference.Uri = "";
 			if (xPath != null && xPath.Length > 0) {
-				r.AddTransform(GetXPathTransform(xPath));
+				reference.AddTransform(GetXPathTransform(xPath));
 			}
 
-			r.AddTransform(new XmlDsigEnvelopedSignatureTransform(false));
-			sx.AddReference(r);
+			reference.AddTransform(new XmlDsigEnvelopedSignatureTransform(false));
+			signedXml.AddReference(reference);
 
 			if (this.GenerateKeyInfo) {
-				KeyInfo info = new KeyInfo();
-				info.AddClause(new RSAKeyValue(rsa));
-				sx.KeyInfo = info;
+				KeyInfo keyInfo = new KeyInfo();
+				keyInfo.AddClause(new RSAKeyValue(rsa));
+				signedXml.KeyInfo = keyInfo;
 			}
 
-			sx.ComputeSignature();
+			signedXml.ComputeSignature();
 
-			XmlElement signature = sx.GetXml();
+			XmlElement signature = signedXml.GetXml();
 			doc.AppendChild(signature);
 
-			this.signatureValue = sx.SignatureValue;
+			this.signatureValue = signedXml.SignatureValue;
 			return signature;
 		}
 
@@ -340,20 +339,20 @@ namespace Babel.Licensing
 
 		private static XmlDsigXPathTransform GetXPathTransform(string xPath) {
 			XmlDocument doc = new XmlDocument();
-			XmlElement xpath = doc.CreateElement("XPath");
-			xpath.InnerText = xPath;
+			XmlElement xpathElement = doc.CreateElement("XPath");
+			xpathElement.InnerText = xPath;
 
 			XmlDsigXPathTransform transform = new XmlDsigXPathTransform();
-			transform.LoadInnerXml(xpath.SelectNodes(".//node()"));
+			transform.LoadInnerXml(xpathElement.SelectNodes(".//node()"));
 			return transform;
 		}
 
-		private static RSA GetRsa(SignedXml doc) {
+		private static RSA GetRsa(SignedXml signedXml) {
 			RSA key = null;
-			if (doc.KeyInfo != null) {
-				foreach (object o in doc.KeyInfo) {
-					if (o is RSAKeyValue) {
-						key = ((RSAKeyValue)o).Key;
+			if (signedXml.KeyInfo != null) {
+				foreach (object clause in signedXml.KeyInfo) {
+					if (clause is RSAKeyValue) {
+						key = ((RSAKeyValue)clause).Key;
 						break;
 					}
 				}

@@ -162,7 +162,7 @@ namespace Babel.Licensing
             ECDsaSigner signer = new ECDsaSigner(new HMacDsaKCalculator(new Sha256Digest()));
             signer.Init(true, _privateKey);
             BigInteger[] rs = signer.GenerateSignature(Hash(data));
-            int length = FieldLength(_privateKey.Parameters);
+            int length = OrderLength(_privateKey.Parameters);
             return Arrays.Concatenate(BigIntegers.AsUnsignedByteArray(length, rs[0]), BigIntegers.AsUnsignedByteArray(length, rs[1]));
         }
 
@@ -177,7 +177,7 @@ namespace Babel.Licensing
             if (_publicKey == null)
                 throw new InvalidOperationException("The public key isn't present.");
 
-            int length = FieldLength(_publicKey.Parameters);
+            int length = OrderLength(_publicKey.Parameters);
             if (signature.Length != 2 * length)
                 return false;
 
@@ -195,7 +195,7 @@ namespace Babel.Licensing
             return hash;
         }
 
-        private static int FieldLength(ECDomainParameters parameters)
+        private static int OrderLength(ECDomainParameters parameters)
         {
             return (parameters.N.BitLength + 7) / 8;
         }
