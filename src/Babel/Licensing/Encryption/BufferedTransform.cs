@@ -1,21 +1,21 @@
 using System;
 
-// Буферизующее преобразование: накапливает байты до полного блока и передает блок внутреннему преобразованию
+// Buffering transform: collects bytes until a block is full and passes the block to the inner transform
 internal class BufferedTransform : TransformBase {
-	#region Поля
+	#region Fields
 
-	// Буфер одного блока
+	// Buffer for one block
 	internal byte[] Data;
-	// Количество байт, уже лежащих в буфере
+	// Number of bytes already in the buffer
 	internal int Position;
 
-	internal bool Finished;
+	internal bool Encrypting;
 
-	// Внутреннее блочное преобразование
+	// Inner block transform
 	internal IKeyProvider Inner;
 	#endregion
 
-	#region Конструкторы
+	#region Constructors
 
 	protected BufferedTransform() {
 	}
@@ -29,7 +29,7 @@ internal class BufferedTransform : TransformBase {
 	}
 
 	public override void ChangeDirection(bool encrypt, RSACryptoTransform transform) {
-		Finished = encrypt;
+		Encrypting = encrypt;
 		WrappedStream wrapped = transform as WrappedStream;
 		if (wrapped != null) {
 			transform = wrapped.Inner;
@@ -38,28 +38,28 @@ internal class BufferedTransform : TransformBase {
 		Inner.ChangeDirection(encrypt, transform);
 	}
 
-	// Размер блока внутреннего преобразования
+	// Block size of the inner transform
 	public override int Forward() {
 		return Inner.Forward();
 	}
 
-	// Сколько байт будет выдано (только полные блоки) после добавления rawdataIdx байт
-	public override int RawData2Id(int rawdataIdx) {
-		int max = rawdataIdx + Position;
-		int mod = max % Data.Length;
-		return max - mod;
+	// How many bytes will be output (whole blocks only) after adding length bytes
+	public override int RawData2Id(int length) {
+		int total = length + Position;
+		int partial = total % Data.Length;
+		return total - partial;
 	}
 
-	// Сколько байт будет выдано при финальном преобразовании
-	public override int Id2RawData(int nodeIdx) {
-		return nodeIdx + Position;
+	// How many bytes the final transform will output
+	public override int Id2RawData(int length) {
+		return length + Position;
 	}
 
-	// Добавляет один байт. Возвращает количество записанных байт
+	// Adds one byte. Returns the number of bytes written
 	public override int TransformBlock(byte src, byte[] dest, int offset) {
 		Data[Position++] = src;
 
-		// Если блок еще не заполнен
+		// If the block is not full yet
 		if (Position != Data.Length) {
 			return 0;
 		}
@@ -105,13 +105,13 @@ internal class BufferedTransform : TransformBase {
 		}
 
 		if (res < size) {
-			// создаем массив байт правильного размера
-			byte[] rawdata = new byte[res];
-			Array.Copy(tmpBuffer, 0, rawdata, 0, res);
-			tmpBuffer = rawdata;
+			// make a byte array of the right size
+			byte[] result = new byte[res];
+			Array.Copy(tmpBuffer, 0, result, 0, res);
+			tmpBuffer = result;
 		}
 
-		// Отдаем данные
+		// Return the data
 		return tmpBuffer;
 	}
 
@@ -122,7 +122,7 @@ internal class BufferedTransform : TransformBase {
 		int blockSize = Forward();
 		int dLen = RawData2Id(length);
 
-		// Проверяем, что выделенных байт достаточно
+		// Check that enough bytes are allocated
 		if (dLen > 0 && outputOffset + dLen > dest.Length) {
 			throw new TransformException("Destination Buffer is too small");
 		}
@@ -131,20 +131,20 @@ internal class BufferedTransform : TransformBase {
 		int free = Data.Length - Position;
 
 		if (length > free) {
-			// Дополняем буфер до полного блока и преобразуем его
+			// Fill the buffer up to a whole block and transform it
 			Array.Copy(src, offset, Data, Position, free);
 			res += Inner.TransformBlock(Data, 0, dest, outputOffset);
 			Position = 0;
 			offset += free;
 			length -= free;
 
-			// Полные блоки преобразуем напрямую, минуя буфер
+			// Transform whole blocks directly, bypassing the buffer
 			for (; length > Data.Length; length -= blockSize, offset += blockSize) {
 				res += Inner.TransformBlock(src, offset, dest, outputOffset + res);
 			}
 		}
 
-		// Остаток закинем в буфер
+		// Put the rest into the buffer
 		Array.Copy(src, offset, Data, Position, length);
 		Position += length;
 
@@ -202,7 +202,7 @@ internal class BufferedTransform : TransformBase {
 		return res;
 	}
 
-	// Преобразует остаток буфера и записывает его в dest. После работы буфер очищается
+	// Transforms the rest of the buffer and writes it to dest. The buffer is cleared afterwards
 	public override int TransformFinalBlock(byte[] dest, int offset) {
 		try {
 			if (Position == 0) {
@@ -226,12 +226,12 @@ internal class BufferedTransform : TransformBase {
 		}
 	}
 
-	// Очистка буфера
+	// Clears the buffer
 	public override void Clear() {
-		// Обнуляем массив
+		// Zero the array
 		Array.Clear(Data, 0, Data.Length);
 		Position = 0;
-		// Очищаем внутреннее преобразование
+		// Clear the inner transform
 		Inner.Clear();
 	}
 	#endregion

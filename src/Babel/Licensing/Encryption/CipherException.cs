@@ -1,6 +1,6 @@
 using System;
 
-// Ошибка шифрования или расшифровки
+// Encryption or decryption error
 internal class CipherException : Exception {
 	public CipherException(string message) : base(message) {
 	}

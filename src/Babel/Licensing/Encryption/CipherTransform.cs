@@ -1,7 +1,7 @@
 using System;
 
-// Блочный шифр с дополнением PKCS#7 поверх BufferedTransform. С источником вектора инициализации
-// каждое сообщение получает новый вектор: он идет первым блоком шифротекста и читается оттуда при расшифровке
+// Block cipher with PKCS#7 padding on top of BufferedTransform. With an IV provider
+// each message gets a new IV: it is the first block of the ciphertext and is read from there on decryption
 internal sealed class CipherTransform : BufferedTransform {
 	private readonly IIvProvider ivProvider;
 	private IIvProvider messageIvProvider;
@@ -18,7 +18,7 @@ internal sealed class CipherTransform : BufferedTransform {
 		this.ivProvider = ivProvider;
 	}
 
-	// Готовит шифрование (encrypt) или расшифровку ключом parameters (DataChunk, возможно в WrappedStream)
+	// Prepares encryption (encrypt) or decryption with the key in parameters (a DataChunk, possibly inside a WrappedStream)
 	public void Init(bool encrypt, RSACryptoTransform parameters) {
 		WrappedStream wrapped = parameters as WrappedStream;
 		key = (wrapped != null ? wrapped.Inner : parameters) as DataChunk;
@@ -31,7 +31,7 @@ internal sealed class CipherTransform : BufferedTransform {
 		ChangeDirection(encrypt, key);
 	}
 
-	// Шифрует или расшифровывает все сообщение целиком
+	// Encrypts or decrypts the whole message
 	public byte[] DoFinal(byte[] input) {
 		if (input == null) throw new ArgumentNullException("input");
 		if (key == null) throw new CipherException("The cipher is not initialised.");
@@ -67,7 +67,7 @@ internal sealed class CipherTransform : BufferedTransform {
 		try {
 			int written = ivLength + TransformBlock(input, 0, length, output, ivLength);
 
-			// PKCS#7: дополняем последний блок числом добавленных байт
+			// PKCS#7: pad the last block with the number of bytes added
 			byte pad = (byte)(blockSize - Position);
 			for (int i = Position; i < blockSize; i++) Data[i] = pad;
 			Inner.TransformBlock(Data, 0, output, written);

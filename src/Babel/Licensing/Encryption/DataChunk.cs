@@ -1,6 +1,6 @@
 using System;
 
-// Ключ блочного шифра и, при необходимости, вектор инициализации (без него цепочка начинается с нулей)
+// Block cipher key and, if needed, an initialisation vector (without one the chain starts from zeros)
 internal sealed class DataChunk : RSACryptoTransform {
 	private readonly byte[] key;
 	private readonly byte[] iv;

@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
 
-// Случайный вектор инициализации из криптографического генератора
+// Random initialisation vector from a cryptographic generator
 internal sealed class DefaultIvProvider : IIvProvider {
 	public byte[] CreateIv(int size) {
 		byte[] iv = new byte[size];

@@ -1,7 +1,7 @@
 using System;
 using System.Security.Cryptography;
 
-// AES в режиме сцепления блоков (CBC) на реализации платформы, без дополнения: дополнение делает CipherTransform
+// AES in cipher block chaining (CBC) mode on the platform implementation, without padding: CipherTransform does the padding
 internal sealed class DefaultKeyProvider : IKeyProvider {
 	private const int BlockSize = 16;
 
@@ -60,7 +60,7 @@ internal sealed class DefaultKeyProvider : IKeyProvider {
 		return transform.TransformBlock(src, offset, BlockSize, dest, outputOffset);
 	}
 
-	// Начинает цепочку заново с вектора инициализации
+	// Starts the chain again from the initialisation vector
 	public void Clear() {
 		if (transform != null) {
 			transform.Dispose();

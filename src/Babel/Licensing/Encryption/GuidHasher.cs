@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-
 
 sealed class GuidHasher
 {
@@ -25,10 +23,8 @@ sealed class GuidHasher
 
     public GuidHasher()
     {
-        // Creat randome number
         var random = new Random();
 
-        // Creat 4 bytes in array
         var bytes = new byte[4];
         random.NextBytes(bytes);
 
@@ -67,13 +63,13 @@ sealed class GuidHasher
         ulong l1 = this.h1;
         ulong l2 = this.h1;
 
-        var l = count / 16;
+        var blockCount = count / 16;
 
 
-        for (var o = 0; o < l; o++)
+        for (var block = 0; block < blockCount; block++)
         {
-            var i1 = BitOps.ReadUInt64(data, offset + 2 * o * 8);
-            var i2 = BitOps.ReadUInt64(data, offset + (2 * o + 1) * 8);
+            var i1 = BitOps.ReadUInt64(data, offset + 2 * block * 8);
+            var i2 = BitOps.ReadUInt64(data, offset + (2 * block + 1) * 8);
 
             i1 *= c1;
             i1 = BitOps.RotateLeft(i1, 31);
@@ -97,42 +93,42 @@ sealed class GuidHasher
         }
 
 
-        var offs = offset + l * 16;
-        ulong matu = 0;
-        ulong matu2 = 0;
+        var tailOffset = offset + blockCount * 16;
+        ulong tailK1 = 0;
+        ulong tailK2 = 0;
 
         var tail = count & 15;
 
         switch (tail)
         {
-            case 15: matu2 ^= (ulong)data[offs + 14] << 48; goto case 14;
-            case 14: matu2 ^= (ulong)data[offs + 13] << 40; goto case 13;
-            case 13: matu2 ^= (ulong)data[offs + 12] << 32; goto case 12;
-            case 12: matu2 ^= (ulong)data[offs + 11] << 24; goto case 11;
-            case 11: matu2 ^= (ulong)data[offs + 10] << 16; goto case 10;
-            case 10: matu2 ^= (ulong)data[offs + 9] << 8; goto case 9;
+            case 15: tailK2 ^= (ulong)data[tailOffset + 14] << 48; goto case 14;
+            case 14: tailK2 ^= (ulong)data[tailOffset + 13] << 40; goto case 13;
+            case 13: tailK2 ^= (ulong)data[tailOffset + 12] << 32; goto case 12;
+            case 12: tailK2 ^= (ulong)data[tailOffset + 11] << 24; goto case 11;
+            case 11: tailK2 ^= (ulong)data[tailOffset + 10] << 16; goto case 10;
+            case 10: tailK2 ^= (ulong)data[tailOffset + 9] << 8; goto case 9;
             case 9:
-                matu2 ^= data[offs + 8];
+                tailK2 ^= data[tailOffset + 8];
 
-                matu2 *= c2;
-                matu2 = BitOps.RotateLeft(matu2, 33);
-                matu2 *= c1;
-                l2 ^= matu2;
+                tailK2 *= c2;
+                tailK2 = BitOps.RotateLeft(tailK2, 33);
+                tailK2 *= c1;
+                l2 ^= tailK2;
                 goto case 8;
-            case 8: matu ^= (ulong)data[offs + 7] << 56; goto case 7;
-            case 7: matu ^= (ulong)data[offs + 6] << 48; goto case 6;
-            case 6: matu ^= (ulong)data[offs + 5] << 40; goto case 5;
-            case 5: matu ^= (ulong)data[offs + 4] << 32; goto case 4;
-            case 4: matu ^= (ulong)data[offs + 3] << 24; goto case 3;
-            case 3: matu ^= (ulong)data[offs + 2] << 16; goto case 2;
-            case 2: matu ^= (ulong)data[offs + 1] << 8; goto case 1;
+            case 8: tailK1 ^= (ulong)data[tailOffset + 7] << 56; goto case 7;
+            case 7: tailK1 ^= (ulong)data[tailOffset + 6] << 48; goto case 6;
+            case 6: tailK1 ^= (ulong)data[tailOffset + 5] << 40; goto case 5;
+            case 5: tailK1 ^= (ulong)data[tailOffset + 4] << 32; goto case 4;
+            case 4: tailK1 ^= (ulong)data[tailOffset + 3] << 24; goto case 3;
+            case 3: tailK1 ^= (ulong)data[tailOffset + 2] << 16; goto case 2;
+            case 2: tailK1 ^= (ulong)data[tailOffset + 1] << 8; goto case 1;
             case 1:
-                matu ^= data[offs];
+                tailK1 ^= data[tailOffset];
 
-                matu *= c1;
-                matu = BitOps.RotateLeft(matu, 31);
-                matu *= c2;
-                l1 ^= matu;
+                tailK1 *= c1;
+                tailK1 = BitOps.RotateLeft(tailK1, 31);
+                tailK1 *= c2;
+                l1 ^= tailK1;
                 goto case 0;
             case 0: break;
             default: throw new InvalidOperationException();

@@ -1,5 +1,5 @@
-// Источник вектора инициализации для каждого шифруемого сообщения
+// Source of an initialisation vector for each message to encrypt
 internal interface IIvProvider {
-	// Новый вектор инициализации длиной size байт
+	// A new initialisation vector of size bytes
 	byte[] CreateIv(int size);
 }

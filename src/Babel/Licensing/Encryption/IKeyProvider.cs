@@ -1,20 +1,20 @@
-// Блочный шифр, настроенный ключом: преобразует по одному блоку
+// Block cipher set up with a key: transforms one block at a time
 internal interface IKeyProvider {
-	// Название алгоритма
+	// Algorithm name
 	string EncryptionMethod { get; }
 
-	// Может ли шифр преобразовать неполный блок
+	// Whether the cipher can transform a partial block
 	bool CanTransformPartialBlock { get; }
 
-	// Настраивает шифр на шифрование (encrypt) или расшифровку с параметрами transform
+	// Sets the cipher up for encryption (encrypt) or decryption with the parameters in transform
 	void ChangeDirection(bool encrypt, RSACryptoTransform transform);
 
-	// Размер блока
+	// Block size
 	int Forward();
 
-	// Преобразует один блок из src в dest. Возвращает количество записанных байт
+	// Transforms one block from src into dest. Returns the number of bytes written
 	int TransformBlock(byte[] src, int offset, byte[] dest, int outputOffset);
 
-	// Возвращает шифр к началу цепочки
+	// Returns the cipher to the start of the chain
 	void Clear();
 }

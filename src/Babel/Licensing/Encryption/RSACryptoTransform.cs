@@ -1,3 +1,3 @@
-// Параметры, которыми настраивается преобразование (ключ, вектор инициализации, ...)
+// Parameters that set up a transform (key, initialisation vector, ...)
 internal abstract class RSACryptoTransform {
 }

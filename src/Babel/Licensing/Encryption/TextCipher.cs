@@ -12,17 +12,17 @@ internal sealed class TextCipher {
 		ivProvider = new DefaultIvProvider();
 	}
 
-	public string EncryptToBase64(string s, Byte[] data) {
-		Byte[] chifer = this.Process(true, encoding.GetBytes(s), data);
-		return Convert.ToBase64String(chifer);
+	public string EncryptToBase64(string s, Byte[] key) {
+		Byte[] cipherBytes = this.Process(true, encoding.GetBytes(s), key);
+		return Convert.ToBase64String(cipherBytes);
 	}
 
-	public String DecryptFromBase64(String s, byte[] data) {
-		Byte[] property = this.Process(false, Convert.FromBase64String(s), data);
-		return encoding.GetString(property, 0, property.Length);
+	public String DecryptFromBase64(String s, byte[] key) {
+		Byte[] plainBytes = this.Process(false, Convert.FromBase64String(s), key);
+		return encoding.GetString(plainBytes, 0, plainBytes.Length);
 	}
 
-	private byte[] Process(bool encrypt, Byte[] value, byte[] data) {
+	private byte[] Process(bool encrypt, Byte[] input, byte[] key) {
 		Byte[] returnValue = null;
 
 		try {
@@ -33,8 +33,8 @@ internal sealed class TextCipher {
 				transform = new CipherTransform(keyProvider);
 			}
 
-			transform.Init(encrypt, new DataChunk(data));
-			returnValue = transform.DoFinal(value);
+			transform.Init(encrypt, new DataChunk(key));
+			returnValue = transform.DoFinal(input);
 		}
 		catch(CipherException ex) {
 			throw new InvalidOperationException(ex.Message);

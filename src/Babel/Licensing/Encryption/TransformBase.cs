@@ -1,23 +1,23 @@
 using System;
 
-// Базовое потоковое преобразование: байты подаются порциями, остаток выдается финальным преобразованием
+// Base streaming transform: bytes are fed in portions, the rest is output by the final transform
 internal abstract class TransformBase {
 	protected static readonly byte[] m_emptyArray = new byte[0];
 
-	// Название алгоритма
+	// Algorithm name
 	public abstract string Name { get; }
 
-	// Готовит преобразование к шифрованию (encrypt) или расшифровке с параметрами transform
+	// Prepares the transform for encryption (encrypt) or decryption with the parameters in transform
 	public abstract void ChangeDirection(bool encrypt, RSACryptoTransform transform);
 
-	// Размер блока
+	// Block size
 	public abstract int Forward();
 
-	// Сколько байт будет выдано после добавления rawdataIdx байт
-	public abstract int RawData2Id(int rawdataIdx);
+	// How many bytes will be output after adding length bytes
+	public abstract int RawData2Id(int length);
 
-	// Сколько байт будет выдано финальным преобразованием после добавления nodeIdx байт
-	public abstract int Id2RawData(int nodeIdx);
+	// How many bytes the final transform will output after adding length bytes
+	public abstract int Id2RawData(int length);
 
 	public abstract int TransformBlock(byte src, byte[] dest, int offset);
 
@@ -33,6 +33,6 @@ internal abstract class TransformBase {
 
 	public abstract int TransformFinalBlock(byte[] dest, int offset);
 
-	// Сбрасывает состояние преобразования
+	// Resets the state of the transform
 	public abstract void Clear();
 }

@@ -1,4 +1,4 @@
-// Ошибка длины данных или буфера при преобразовании
+// Data or buffer length error in a transform
 internal class TransformException : CipherException {
 	public TransformException(string message) : base(message) {
 	}

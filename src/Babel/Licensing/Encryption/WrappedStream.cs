@@ -1,6 +1,6 @@
 using System;
 
-// Параметры вместе с источником вектора инициализации сообщения; блочному шифру передаются только внутренние параметры
+// Parameters together with the source of the message's initialisation vector; only the inner parameters are passed to the block cipher
 internal sealed class WrappedStream : RSACryptoTransform {
 	private readonly RSACryptoTransform inner;
 	private readonly IIvProvider ivProvider;

@@ -14,7 +14,7 @@ internal static class BaseConverter
         }
         return builder.ToString();
     }
-    public static bool TryDecodeInt(string text, string alphabet, out int result) { int initial = 0; result = initial; if (TryDecodeUlong(text, alphabet, out ulong decoded)) { result = (int)decoded; return true; } return false; }
+    public static bool TryDecodeInt(string text, string alphabet, out int result) { result = 0; if (TryDecodeUlong(text, alphabet, out ulong decoded)) { result = (int)decoded; return true; } return false; }
     public static bool TryDecodeUlong(string text, string alphabet, out ulong result)
     {
         result = 0; int index = 0;

@@ -12,7 +12,7 @@ using Babel.Licensing;
 internal sealed class LicenseSerializer
 {
     private byte[] payload;
-    private byte[] signature;
+    private byte[] signedData;
 
     /// <summary>
     /// Gets or sets the random bytes written first; they mask everything after them.
@@ -22,7 +22,7 @@ internal sealed class LicenseSerializer
     /// <summary>
     /// Gets or sets the signature of the payload; none is written when it is null.
     /// </summary>
-    public byte[] Checksum { get; set; }
+    public byte[] Signature { get; set; }
 
     /// <summary>
     /// Gets or sets the signature provider whose algorithm (and parameters) the license names.
@@ -40,9 +40,9 @@ internal sealed class LicenseSerializer
     /// <summary>
     /// Gets the whole signed license: prefix, then the masked records and signature.
     /// </summary>
-    public byte[] Signature
+    public byte[] SignedData
     {
-        get { return signature; }
+        get { return signedData; }
     }
 
     public void SerializeLicenses(IEnumerable<ILicense> licenses)
@@ -84,14 +84,14 @@ internal sealed class LicenseSerializer
         output.Write(payload, 0, payload.Length);
         using (BitWriter writer = new BitWriter(output, Encoding.UTF8, true))
         {
-            writer.WriteBlob(Checksum);
+            writer.WriteBlob(Signature);
         }
 
         byte[] data = output.ToArray();
         if (prefix.Length > 0)
             ByteUtilities.XorTransform(data, prefix, prefix.Length, data.Length - prefix.Length);
 
-        signature = data;
+        signedData = data;
     }
 
     private static bool IsCompact(ILicense license)

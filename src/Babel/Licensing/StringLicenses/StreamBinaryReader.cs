@@ -92,36 +92,36 @@ internal sealed class StreamBinaryReader : IDisposable
 		return this.buffer[0];
 	}
 
-	public byte[] ReadBytes(int bytes)
+	public byte[] ReadBytes(int count)
 	{
-		if (bytes == 0)
+		if (count == 0)
 		{
 			return new byte[0];
 		}
-		byte[] array = new byte[Math.Min(bytes, ReadChunkSize)];
-		int count = 0;
-		while (count < bytes)
+		byte[] result = new byte[Math.Min(count, ReadChunkSize)];
+		int total = 0;
+		while (total < count)
 		{
-			if (count == array.Length)
+			if (total == result.Length)
 			{
-				Array.Resize<byte>(ref array, (int)Math.Min((long)bytes, (long)array.Length * 2L));
+				Array.Resize<byte>(ref result, (int)Math.Min((long)count, (long)result.Length * 2L));
 			}
 			if (this.bitPosition != 0)
 			{
 				this.EnsureBits(8);
-				array[count++] = (byte)this.ReadBitsCore(8);
+				result[total++] = (byte)this.ReadBitsCore(8);
 			}
 			else
 			{
-				int read = this.stream.Read(array, count, array.Length - count);
+				int read = this.stream.Read(result, total, result.Length - total);
 				if (read <= 0)
 				{
 					ThrowEndOfStream();
 				}
-				count += read;
+				total += read;
 			}
 		}
-		return array;
+		return result;
 	}
 
 	private const int ReadChunkSize = 81920;
@@ -143,8 +143,8 @@ internal sealed class StreamBinaryReader : IDisposable
 		{
 			return this.ReadBitsCore(64);
 		}
-		uint num = (uint)((int)this.buffer[7] | (int)this.buffer[6] << 8 | (int)this.buffer[5] << 16 | (int)this.buffer[4] << 24);
-		return (long)((int)this.buffer[3] | (int)this.buffer[2] << 8 | (int)this.buffer[1] << 16 | (int)this.buffer[0] << 24) << 32 | (long)((ulong)num);
+		uint low = (uint)((int)this.buffer[7] | (int)this.buffer[6] << 8 | (int)this.buffer[5] << 16 | (int)this.buffer[4] << 24);
+		return (long)((int)this.buffer[3] | (int)this.buffer[2] << 8 | (int)this.buffer[1] << 16 | (int)this.buffer[0] << 24) << 32 | (long)((ulong)low);
 	}
 
 	public ushort ReadUInt16()
@@ -159,13 +159,13 @@ internal sealed class StreamBinaryReader : IDisposable
 
 	public string ReadString()
 	{
-		uint num = this.Read7BitEncodedUInt32();
-		if (num <= 0U)
+		uint length = this.Read7BitEncodedUInt32();
+		if (length <= 0U)
 		{
 			return string.Empty;
 		}
-		byte[] array = this.ReadBytes((int)num);
-		return this.encoding.GetString(array, 0, array.Length);
+		byte[] bytes = this.ReadBytes((int)length);
+		return this.encoding.GetString(bytes, 0, bytes.Length);
 	}
 
 	public DateTime ReadDosDate()
@@ -187,94 +187,94 @@ internal sealed class StreamBinaryReader : IDisposable
 
 	public uint Read7BitEncodedUInt32()
 	{
-		byte b = this.ReadByte();
-		if ((b & 128) == 0)
+		byte first = this.ReadByte();
+		if ((first & 128) == 0)
 		{
-			return (uint)b;
+			return (uint)first;
 		}
-		if ((b & 64) == 0)
+		if ((first & 64) == 0)
 		{
-			return (uint)((b & 63) << 8) | (uint)this.ReadByte();
+			return (uint)((first & 63) << 8) | (uint)this.ReadByte();
 		}
-		return (uint)((b & 63) << 24 | (int)this.ReadByte() << 16 | (int)this.ReadByte() << 8 | (int)this.ReadByte());
+		return (uint)((first & 63) << 24 | (int)this.ReadByte() << 16 | (int)this.ReadByte() << 8 | (int)this.ReadByte());
 	}
 
 	public byte[] ReadLengthPrefixedBytes()
 	{
-		int num = (int)this.Read7BitEncodedUInt32();
-		if (num <= 0)
+		int length = (int)this.Read7BitEncodedUInt32();
+		if (length <= 0)
 		{
 			return new byte[0];
 		}
-		if (num > 255)
+		if (length > 255)
 		{
 			this.AlignToByte();
 		}
-		return this.ReadBytes(num);
+		return this.ReadBytes(length);
 	}
 
 	private long ReadBitsCore(int bits)
 	{
-		int num = 8 - this.bitPosition;
-		if (bits < num)
+		int available = 8 - this.bitPosition;
+		if (bits < available)
 		{
 			long result = this.ExtractBits(0, this.bitPosition, bits);
 			this.bitPosition += bits;
 			return result;
 		}
-		long num2 = this.ExtractBits(0, this.bitPosition, num);
-		int length = bits - num;
+		long value = this.ExtractBits(0, this.bitPosition, available);
+		int remaining = bits - available;
 		this.bitPosition = 0;
-		if (length == 0)
+		if (remaining == 0)
 		{
-			return num2;
+			return value;
 		}
-		int num3 = length / 8;
+		int fullBytes = remaining / 8;
 		int i;
-		for (i = 0; i < num3; i++)
+		for (i = 0; i < fullBytes; i++)
 		{
-			num2 <<= 8;
-			num2 |= (long)((ulong)this.buffer[i + 1]);
+			value <<= 8;
+			value |= (long)((ulong)this.buffer[i + 1]);
 		}
-		this.bitPosition = length % 8;
+		this.bitPosition = remaining % 8;
 		if (this.bitPosition > 0)
 		{
-			num2 <<= this.bitPosition;
-			num2 |= (long)((ulong)((byte)this.ExtractBits(++i, 0, this.bitPosition)));
+			value <<= this.bitPosition;
+			value |= (long)((ulong)((byte)this.ExtractBits(++i, 0, this.bitPosition)));
 			this.buffer[0] = this.buffer[i];
 		}
-		return num2;
+		return value;
 	}
 
-	private int ExtractBits(int bufferIndex, int tracking, int bitsToRead)
+	private int ExtractBits(int bufferIndex, int bitOffset, int bitsToRead)
 	{
-		int num = 8 - bitsToRead;
-		return (int)(this.buffer[bufferIndex] >> num - tracking & 255 >> num);
+		int shift = 8 - bitsToRead;
+		return (int)(this.buffer[bufferIndex] >> shift - bitOffset & 255 >> shift);
 	}
 
 	private void EnsureBits(int bits)
 	{
-		bool flag = this.bitPosition != 0;
-		int num;
-		if (flag)
+		bool hasPartialByte = this.bitPosition != 0;
+		int available;
+		if (hasPartialByte)
 		{
-			num = 8 - this.bitPosition;
+			available = 8 - this.bitPosition;
 		}
 		else
 		{
-			num = 0;
+			available = 0;
 		}
-		if (bits <= num)
+		if (bits <= available)
 		{
 			return;
 		}
-		int num2 = bits - num;
-		int num3 = num2 / 8;
-		int num4 = (num2 % 8 == 0) ? 0 : 1;
-		int num5 = num3 + num4;
-		for (int read = 0, got; read < num5; read += got)
+		int missing = bits - available;
+		int fullBytes = missing / 8;
+		int partialByte = (missing % 8 == 0) ? 0 : 1;
+		int byteCount = fullBytes + partialByte;
+		for (int read = 0, got; read < byteCount; read += got)
 		{
-			got = this.stream.Read(this.buffer, (flag ? 1 : 0) + read, num5 - read);
+			got = this.stream.Read(this.buffer, (hasPartialByte ? 1 : 0) + read, byteCount - read);
 			if (got <= 0)
 			{
 				ThrowEndOfStream();

@@ -245,9 +245,9 @@ namespace Babel.Licensing
             if (stream == null)
                 throw new ArgumentNullException("stream");
 
-            using (var r = new StreamReader(stream))
+            using (var reader = new StreamReader(stream))
             {
-                Load(r);
+                Load(reader);
             }
         }
 
@@ -262,20 +262,20 @@ namespace Babel.Licensing
 
             string license = reader.ReadToEnd();
 
-            var deserializer = new LicenseLoader(new LicenseFactory(this));
+            var loader = new LicenseLoader(new LicenseFactory(this));
 
-            deserializer.MaskSize = _mask.Length;
+            loader.MaskSize = _mask.Length;
 
-            deserializer.Load(license);
+            loader.Load(license);
 
-            _licenses = new List<ILicense>((IEnumerable<ILicense>)deserializer.LicenseList);
+            _licenses = new List<ILicense>((IEnumerable<ILicense>)loader.LicenseList);
 
             if (_signer == null)
-                _signer = deserializer.SignatureProvider;
+                _signer = loader.SignatureProvider;
 
-            _data = deserializer.LicenseData;
+            _data = loader.LicenseData;
 
-            _signature = deserializer.SignatureBytes;
+            _signature = loader.SignatureBytes;
         }
 
         /// <summary>
@@ -284,20 +284,20 @@ namespace Babel.Licensing
         /// <param name="license">The license content.</param>
         public void Parse(string license)
         {
-            var deserializer = new LicenseLoader(new LicenseFactory(this));
+            var loader = new LicenseLoader(new LicenseFactory(this));
 
-            deserializer.MaskSize = _mask.Length;
+            loader.MaskSize = _mask.Length;
 
-            deserializer.Load(license);
+            loader.Load(license);
 
-            _licenses = new List<ILicense>((IEnumerable<ILicense>)deserializer.LicenseList);
+            _licenses = new List<ILicense>((IEnumerable<ILicense>)loader.LicenseList);
 
             if (_signer == null)
-                _signer = deserializer.SignatureProvider;
+                _signer = loader.SignatureProvider;
 
-            _data = deserializer.LicenseData;
+            _data = loader.LicenseData;
 
-            _signature = deserializer.SignatureBytes;
+            _signature = loader.SignatureBytes;
         }
 
         /// <summary>
@@ -310,9 +310,9 @@ namespace Babel.Licensing
             if (stream == null)
                 throw new ArgumentNullException("stream");
 
-            using (var r = new StreamWriter(stream))
+            using (var writer = new StreamWriter(stream))
             {
-                Save(r);
+                Save(writer);
             }
         }
 
@@ -489,20 +489,20 @@ namespace Babel.Licensing
         /// </returns>
         private byte[] CreateAndCacheLicenseAggregate()
         {
-            var aggregate = new LicenseSerializer
+            var serializer = new LicenseSerializer
             {
                 Prefix = _mask,
 
-                Checksum = _signature,
+                Signature = _signature,
 
                 SignatureProvider = SignatureProvider,
             };
 
-            aggregate.SerializeLicenses(_licenses);
+            serializer.SerializeLicenses(_licenses);
 
-            _data = aggregate.Payload;
+            _data = serializer.Payload;
 
-            return aggregate.Signature;
+            return serializer.SignedData;
         }
 
         /// <summary>
@@ -515,16 +515,16 @@ namespace Babel.Licensing
         {
             if (_data == null)
             {
-                var aggregate = new LicenseSerializer
+                var serializer = new LicenseSerializer
                 {
                     Prefix = _mask,
 
                     SignatureProvider = SignatureProvider,
                 };
 
-                aggregate.SerializeLicenses(_licenses);
+                serializer.SerializeLicenses(_licenses);
 
-                _data = aggregate.Payload;
+                _data = serializer.Payload;
             }
 
             return _data;
@@ -535,7 +535,7 @@ namespace Babel.Licensing
         /// </summary>
         private sealed class LicenseFactory : CustomFactoryBase, IBoundFactory, ILicenseFactory, ISignatureProviderFactory, IRestrictionFactory
         {
-            private StringLicenseBuilder _factory;
+            private StringLicenseBuilder _builder;
 
             /// <summary>
             ///   Initialises an instance of the <see cref="LicenseFactory" />.
@@ -545,7 +545,7 @@ namespace Babel.Licensing
                 if (factory == null)
                     throw new ArgumentNullException("factory");
 
-                _factory = factory;
+                _builder = factory;
             }
 
             /// <summary>
@@ -567,7 +567,7 @@ namespace Babel.Licensing
             {
                 var e = new CreateCustomRestrictionEventArgs(type);
 
-                _factory.RaiseCreateCustomRestriction(e);
+                _builder.RaiseCreateCustomRestriction(e);
 
                 return e.Restriction;
             }
@@ -580,7 +580,7 @@ namespace Babel.Licensing
             {
                 var e = new CreateCustomSignatureProviderEventArgs(type);
 
-                _factory.RaiseCreateCustomSignatureProvider(e);
+                _builder.RaiseCreateCustomSignatureProvider(e);
 
                 return e.SignatureProvider;
             }
