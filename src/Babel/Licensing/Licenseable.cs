@@ -638,8 +638,8 @@ namespace Babel.Licensing {
 			return license;
 		}
 
-		private static T1 Restriction<T1>(this ILicense e) where T1 : Restriction, new () {
-			var restriction = e.Restrictions.OfType<T1>().FirstOrDefault();
+		private static T1 Restriction<T1>(this ILicense license) where T1 : Restriction, new () {
+			var restriction = license.Restrictions.OfType<T1>().FirstOrDefault();
 			if (restriction != null) return restriction;
 
 			/* create new restriction */
@@ -647,7 +647,7 @@ namespace Babel.Licensing {
 			restriction.Id = IdGenerator.Create("res", 5);
 
 			/* add it to the license */
-			e.Restrictions.Add(restriction);
+			license.Restrictions.Add(restriction);
 
 			return restriction;
 		}

@@ -303,19 +303,19 @@ namespace Babel.Licensing
             }
             try
             {
-                an e = new an(context);
-                e.FallbackContext = LicenseServices.Current.LicenseContext;
-                ILicense o = GetLicense(e, type, instance);
-                if (o != null)
+                ComponentModelLicenseContext licenseContext = new ComponentModelLicenseContext(context);
+                licenseContext.FallbackContext = LicenseServices.Current.LicenseContext;
+                ILicense license = GetLicense(licenseContext, type, instance);
+                if (license != null)
                 {
-                    return o as License ?? new q(o);
+                    return license as License ?? new ComponentModelLicense(license);
                 }
             }
-            catch (Exception s)
+            catch (Exception ex)
             {
                 if (allowExceptions)
                 {
-                    throw new LicenseException(type, instance, s.Message, s);
+                    throw new LicenseException(type, instance, ex.Message, ex);
                 }
             }
             return null;

@@ -17,14 +17,14 @@ internal static class ByteUtilities
         {
             return string.Empty;
         }
-        char[] chrArray = new char[(int)inputArray.Length * 2];
-        int num = 0;
+        char[] chars = new char[inputArray.Length * 2];
+        int position = 0;
         for (int i = 0; i < inputArray.Length; i++)
         {
-            chrArray[num++] = ByteUtilities.ToHexDigit(inputArray[i] >> 4, upperCase);
-            chrArray[num++] = ByteUtilities.ToHexDigit(inputArray[i] & 15, upperCase);
+            chars[position++] = ByteUtilities.ToHexDigit(inputArray[i] >> 4, upperCase);
+            chars[position++] = ByteUtilities.ToHexDigit(inputArray[i] & 15, upperCase);
         }
-        return new string(chrArray);
+        return new string(chars);
     }
 
     private static char ToHexDigit(int value, bool upperCase)
@@ -126,9 +126,9 @@ internal static class ByteUtilities
         return Activator.CreateInstance(typeToCreate, arguments);
     }
 
-    internal static Attribute GetAttribute(Type z, Type type, bool inherit = false)
+    internal static Attribute GetAttribute(Type target, Type attributeType, bool inherit = false)
     {
-        return Attribute.GetCustomAttribute(z, type, inherit);
+        return Attribute.GetCustomAttribute(target, attributeType, inherit);
     }
 
     internal static byte[] GetPublicKeyOfType(Type typeToScan)
@@ -137,10 +137,10 @@ internal static class ByteUtilities
         {
             throw new ArgumentNullException("");
         }
-        return ByteUtilities.GetPublicKey2(typeToScan.Assembly);
+        return ByteUtilities.GetPublicKeyOfAssembly(typeToScan.Assembly);
     }
 
-    internal static byte[] GetPublicKey2(Assembly assemblyToScan)
+    internal static byte[] GetPublicKeyOfAssembly(Assembly assemblyToScan)
     {
         if (assemblyToScan == null)
         {
@@ -160,27 +160,27 @@ internal static class ByteUtilities
         {
             return false;
         }
-        return (int)keyBlobToTest.Length == 160;
+        return keyBlobToTest.Length == 160;
     }
 
     public static string GetElementString(this XElement element, string propertyName)
     {
-        XElement xElement = element.Element(propertyName);
-        if (xElement == null)
+        XElement child = element.Element(propertyName);
+        if (child == null)
         {
             return null;
         }
-        return xElement.Value;
+        return child.Value;
     }
 
     public static byte[] GetElementBytes(this XElement element, string propertyName)
     {
-        XElement xElement = element.Element(propertyName);
-        if (xElement == null)
+        XElement child = element.Element(propertyName);
+        if (child == null)
         {
             return null;
         }
-        return xElement.DecodeBase64Value();
+        return child.DecodeBase64Value();
     }
 
     public static byte[] DecodeBase64Value(this XElement element)
@@ -195,22 +195,22 @@ internal static class ByteUtilities
 
     public static string GetAttributeString(this XElement element, string name)
     {
-        XAttribute xAttribute = element.Attribute(name);
-        if (xAttribute == null)
+        XAttribute attribute = element.Attribute(name);
+        if (attribute == null)
         {
             return null;
         }
-        return xAttribute.Value;
+        return attribute.Value;
     }
 
     public static DateTime? GetAttributeDate(this XElement element, string name)
     {
-        XAttribute xAttribute = element.Attribute(name);
+        XAttribute attribute = element.Attribute(name);
         try
         {
-            if (xAttribute != null)
+            if (attribute != null)
             {
-                return new Nullable<DateTime>(DateTime.Parse(xAttribute.Value, (IFormatProvider)null, DateTimeStyles.RoundtripKind));
+                return new Nullable<DateTime>(DateTime.Parse(attribute.Value, (IFormatProvider)null, DateTimeStyles.RoundtripKind));
             }
         }
         catch (Exception)

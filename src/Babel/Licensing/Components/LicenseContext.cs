@@ -127,12 +127,12 @@ namespace Babel.Licensing
 /// <summary>
 /// A license context over a System.ComponentModel license context: services come from it first, then from the fallback context.
 /// </summary>
-internal sealed class an : Babel.Licensing.ILicenseContext
+internal sealed class ComponentModelLicenseContext : Babel.Licensing.ILicenseContext
 {
     private readonly LicenseContext context;
     private readonly Babel.Licensing.LicenseContextSettings settings = new Babel.Licensing.LicenseContextSettings();
 
-    public an(LicenseContext context)
+    public ComponentModelLicenseContext(LicenseContext context)
     {
         if (context == null)
             throw new ArgumentNullException("context");
@@ -162,11 +162,11 @@ internal sealed class an : Babel.Licensing.ILicenseContext
 }
 
 /// <summary>A System.ComponentModel license over a toolkit license.</summary>
-internal sealed class q : License
+internal sealed class ComponentModelLicense : License
 {
     private Babel.Licensing.ILicense license;
 
-    public q(Babel.Licensing.ILicense license)
+    public ComponentModelLicense(Babel.Licensing.ILicense license)
     {
         if (license == null)
             throw new ArgumentNullException("license");

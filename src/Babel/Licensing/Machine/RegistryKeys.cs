@@ -32,12 +32,12 @@ namespace Babel.Licensing
         /// <summary>
         /// Creates the license key.
         /// </summary>
-        /// <param name="assmebly">The assmebly.</param>
+        /// <param name="assembly">The assembly.</param>
         /// <param name="license">The license.</param>
-        public void CreateLicenseKey(Assembly assmebly, string license)
+        public void CreateLicenseKey(Assembly assembly, string license)
         {
             RegistryKey rootKey = RegistryRoot(Root);
-            string subKeyString = GetAssemblySubKey(assmebly);
+            string subKeyString = GetAssemblySubKey(assembly);
             RegistryKey subKey = rootKey.CreateSubKey(subKeyString);
             subKey.SetValue(_licenseKeyValueName, license);
         }
@@ -45,12 +45,12 @@ namespace Babel.Licensing
         /// <summary>
         /// Gets the license key.
         /// </summary>
-        /// <param name="assmebly">The assmebly.</param>
+        /// <param name="assembly">The assembly.</param>
         /// <returns>a license string associated with a the specified assembly, or null</returns>
-        public string GetLicenseKey(Assembly assmebly)
+        public string GetLicenseKey(Assembly assembly)
         {
             RegistryKey rootKey = RegistryRoot(Root);
-            string subKeyString = GetAssemblySubKey(assmebly);
+            string subKeyString = GetAssemblySubKey(assembly);
             RegistryKey subKey = rootKey.OpenSubKey(subKeyString);
             if (subKey == null)
                 return null;
@@ -60,11 +60,11 @@ namespace Babel.Licensing
         /// <summary>
         /// Deletes the license key.
         /// </summary>
-        /// <param name="assmebly">The assmebly.</param>
-        public void DeleteLicenseKey(Assembly assmebly)
+        /// <param name="assembly">The assembly.</param>
+        public void DeleteLicenseKey(Assembly assembly)
         {
             RegistryKey rootKey = RegistryRoot(Root);
-            string subKeyString = GetAssemblySubKey(assmebly);
+            string subKeyString = GetAssemblySubKey(assembly);
             rootKey.DeleteSubKey(subKeyString);
         }
 

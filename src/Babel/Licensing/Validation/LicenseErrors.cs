@@ -1,5 +1,5 @@
 /// <summary>
-/// 预定义的授权故障
+/// The predefined license faults.
 /// </summary>
 internal sealed class LicenseErrors
 {
@@ -24,9 +24,9 @@ internal sealed class LicenseErrors
     public static LicenseFault TimeRollback = new LicenseFault(13);
 
     /// <summary>
-    /// 故障无效时抛出对应的授权异常。
+    /// Throws the matching license exception when the fault is not valid.
     /// </summary>
-    /// <param name="fault">授权故障</param>
+    /// <param name="fault">The license fault.</param>
     public static void ThrowIfInvalid(LicenseFault fault)
     {
         if (!fault.IsValid())

@@ -2,12 +2,12 @@ using System;
 using Babel.Licensing;
 
 /// <summary>
-/// 授权验证故障
+/// A license validation fault.
 /// </summary>
 internal sealed class LicenseFault
 {
     /// <summary>
-    /// 故障代码
+    /// The fault code.
     /// </summary>
     private int code;
 
@@ -20,16 +20,16 @@ internal sealed class LicenseFault
     private Exception innerException;
 
     /// <summary>
-    /// 初始化授权验证故障的新实例。
+    /// Initializes a new license validation fault.
     /// </summary>
-    /// <param name="code">故障代码</param>
+    /// <param name="code">The fault code.</param>
     public LicenseFault(int code)
     {
         this.code = code;
     }
 
     /// <summary>
-    /// 获取或设置证书文本。
+    /// Gets or sets the license text.
     /// </summary>
     public string LicenseText
     {
@@ -38,7 +38,7 @@ internal sealed class LicenseFault
     }
 
     /// <summary>
-    /// 设置限制项的 Id。
+    /// Sets the id of the restriction.
     /// </summary>
     public string RestrictionId
     {
@@ -46,7 +46,7 @@ internal sealed class LicenseFault
     }
 
     /// <summary>
-    /// 获取或设置限制项名。
+    /// Gets or sets the restriction name.
     /// </summary>
     public string RestrictionName
     {
@@ -55,7 +55,7 @@ internal sealed class LicenseFault
     }
 
     /// <summary>
-    /// 获取或设置内部异常。
+    /// Gets or sets the inner exception.
     /// </summary>
     public Exception InnerException
     {
@@ -64,11 +64,11 @@ internal sealed class LicenseFault
     }
 
     /// <summary>
-    /// 由限制项的验证结果创建故障。
+    /// Creates a fault from the validation result of a restriction.
     /// </summary>
-    /// <param name="restriction">限制项</param>
-    /// <param name="result">验证结果</param>
-    /// <returns>对应的故障</returns>
+    /// <param name="restriction">The restriction.</param>
+    /// <param name="result">The validation result.</param>
+    /// <returns>The matching fault.</returns>
     public static LicenseFault FromValidationResult(Restriction restriction, ValidationResult result)
     {
         if (result == ValidationResult.Valid)
@@ -95,19 +95,19 @@ internal sealed class LicenseFault
     }
 
     /// <summary>
-    /// 由异常创建故障。
+    /// Creates a fault from an exception.
     /// </summary>
-    /// <param name="exception">异常</param>
-    /// <returns>对应的故障</returns>
+    /// <param name="exception">The exception.</param>
+    /// <returns>The matching fault.</returns>
     public static LicenseFault FromException(Exception exception)
     {
         return new LicenseFault(0) { InnerException = exception };
     }
 
     /// <summary>
-    /// 转换为证书验证结果。
+    /// Converts the fault to a license validation result.
     /// </summary>
-    /// <returns>证书验证结果</returns>
+    /// <returns>The license validation result.</returns>
     public LicenseValidationResult ToValidationResult()
     {
         string text = LicenseText;
@@ -118,7 +118,7 @@ internal sealed class LicenseFault
     }
 
     /// <summary>
-    /// 是否为有效状态。
+    /// Whether the fault stands for a valid license.
     /// </summary>
     internal bool IsValid()
     {
@@ -126,10 +126,10 @@ internal sealed class LicenseFault
     }
 
     /// <summary>
-    /// 转换为授权异常。
+    /// Converts the fault to a license exception.
     /// </summary>
-    /// <param name="exception">内部异常</param>
-    /// <returns>授权异常</returns>
+    /// <param name="exception">The inner exception.</param>
+    /// <returns>The license exception.</returns>
     public Exception ToException(Exception exception = null)
     {
         if (exception != null)
@@ -142,7 +142,7 @@ internal sealed class LicenseFault
     }
 
     /// <summary>
-    /// 获取故障代码对应的授权状态。
+    /// Gets the license status the fault code stands for.
     /// </summary>
     private LicenseStatus GetStatus()
     {

@@ -2,7 +2,7 @@ using System;
 using Babel.Licensing;
 
 /// <summary>
-/// XML 证书验证器
+/// Validates XML licenses.
 /// </summary>
 internal sealed class XmlLicenseValidator : ValidationReporter
 {

@@ -417,11 +417,11 @@ namespace Babel.Licensing
         /// <param name="writer">The writer.</param>
         private static void WriteXmlHelper(ISignatureProvider signer, XmlWriter writer)
         {
-            var licSerializable = signer as ILicenseSerializable;
+            var serializable = signer as ILicenseSerializable;
 
-            if (licSerializable != null)
+            if (serializable != null)
             {
-                licSerializable.Write(writer);
+                serializable.Write(writer);
             }
         }
         /// <summary>Creates document from licenses list</summary>
@@ -711,12 +711,12 @@ namespace Babel.Licensing
         /// <param name="writer">XmlWriter</param>
         private void SerializeRestriction(Restriction restriction, XmlWriter writer)
         {
-            var ILicenseSerializable = restriction as ILicenseSerializable;
-            if (ILicenseSerializable == null)
-                ILicenseSerializable = LicenseSerializerLocator.GetSerializer(restriction);
+            var serializer = restriction as ILicenseSerializable;
+            if (serializer == null)
+                serializer = LicenseSerializerLocator.GetSerializer(restriction);
 
-            if (ILicenseSerializable != null)
-                ILicenseSerializable.Write(writer);
+            if (serializer != null)
+                serializer.Write(writer);
         }
 
         /// <summary>Parses Document to License</summary>
