@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 
 namespace Babel.Licensing
 {
@@ -126,7 +125,7 @@ namespace Babel.Licensing
             builder.AddOrUpdate(license);
             builder.Sign();
 
-            string formattedKey = builder.ToString((((int)SerialFormat) == 0) ? "\u0067\u0065\u006E\u0065\u0072\u0061\u006C" : "\u0073\u0069\u006D\u0070\u006C\u0065c");
+            string formattedKey = builder.ToString((SerialFormat == StringFormat.Base32) ? "\u0067\u0065\u006E\u0065\u0072\u0061\u006C" : "\u0073\u0069\u006D\u0070\u006C\u0065c");
 
             if (tokenLength > 0)
                 formattedKey = KeyHelpers.ToReadableKey(formattedKey, tokenLength);

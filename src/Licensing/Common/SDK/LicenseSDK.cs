@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using Licensing.Common.SDK.Endpoints;
 using RestSharp;

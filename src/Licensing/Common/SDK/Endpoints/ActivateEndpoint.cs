@@ -11,8 +11,7 @@ namespace Licensing.Common.SDK.Endpoints
             var request = new RestRequest(Method.POST);
             request.Resource = "activate";
             request.AddJsonBody(input);
-            var response = Sdk.Execute<ActivationResponse>(request);
-            return response;
+            return Sdk.Execute<ActivationResponse>(request);
         }
     }
 }

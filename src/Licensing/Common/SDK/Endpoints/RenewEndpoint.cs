@@ -11,8 +11,7 @@ namespace Licensing.Common.SDK.Endpoints
             var request = new RestRequest(Method.POST);
             request.Resource = "renew";
             request.AddJsonBody(input);
-            var response = Sdk.Execute<RenewResponse>(request);
-            return response;
+            return Sdk.Execute<RenewResponse>(request);
         }
     }
 }
