@@ -16,7 +16,7 @@ using ZalreFen.SmartField.Exchange;
 namespace ZalreFen.SmartField.Tests
 {
 	/// <summary>
-	/// The Act! plug-in (jobs E1-E4) on the Act! stand-in. The controls' buttons begin with the licence check, which refuses
+	/// The Act! plug-in on the Act! stand-in. The controls' buttons begin with the licence check, which refuses
 	/// here (and would show a MessageBox), so the logic behind it is reached through the controls' own methods.
 	/// </summary>
 	public class ActPluginTests
@@ -70,7 +70,7 @@ namespace ZalreFen.SmartField.Tests
 		}
 
 		[Fact]
-		public void E1_AutoField_BuildsItsButton()
+		public void AutoField_BuildsItsButton()
 		{
 			using (var field = new AutoField())
 			{
@@ -100,7 +100,7 @@ namespace ZalreFen.SmartField.Tests
 		[InlineData("[first(4, Title)]", false, false, true, "RNDL")]
 		[InlineData("[first(4, Title)]", true, true, false, " R&D")]
 		[InlineData("[last(3, Title)]", false, true, false, "ad")]
-		public void E1_Template_FillsTagsFromTheContact(string template, bool preserve, bool allowNonAlphaNumeric, bool ampersandToN, string expected)
+		public void Template_FillsTagsFromTheContact(string template, bool preserve, bool allowNonAlphaNumeric, bool ampersandToN, string expected)
 		{
 			using (var form = new Form())
 			{
@@ -111,7 +111,7 @@ namespace ZalreFen.SmartField.Tests
 		}
 
 		[Fact]
-		public void E1E2_LicenceCheck_RefusesWithoutLicenseFile()
+		public void LicenceCheck_RefusesWithoutLicenseFile()
 		{
 			string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LanteNix", "SmartField", "ZalreFen4.licenses");
 			Assert.False(File.Exists(file));
@@ -123,7 +123,7 @@ namespace ZalreFen.SmartField.Tests
 		}
 
 		[Fact]
-		public void E3_Binding_FollowsTheCurrentContactAndFindsFields()
+		public void Binding_FollowsTheCurrentContactAndFindsFields()
 		{
 			using (var form = new Form())
 			{
@@ -153,7 +153,7 @@ namespace ZalreFen.SmartField.Tests
 		}
 
 		[Fact]
-		public void E3_ContactChanges_ReachTheControl()
+		public void ContactChanges_ReachTheControl()
 		{
 			using (var form = new Form())
 			{
@@ -183,7 +183,7 @@ namespace ZalreFen.SmartField.Tests
 		}
 
 		[Fact]
-		public void E4_Host_GivesTheConnectionStringOfIHostZalreFen()
+		public void Host_GivesTheConnectionStringOfIHostZalreFen()
 		{
 			using (var app = new ActApplication())
 			{
@@ -202,7 +202,7 @@ namespace ZalreFen.SmartField.Tests
 		}
 
 		[Fact]
-		public void E4_Host_WithoutIHostZalreFen_TheZalreFenTagFails()
+		public void Host_WithoutIHostZalreFen_TheZalreFenTagFails()
 		{
 			// A host found on another Act! window is not taken for this one's.
 			using (var other = new ActApplication())

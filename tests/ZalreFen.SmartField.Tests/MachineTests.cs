@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ZalreFen.SmartField.Tests
 {
-    /// <summary>Machine identity (B3, A8 HardwareId), the environment services, trial state (TrialStateStore) and string encryption.</summary>
+    /// <summary>Machine identity (GenerateHardwareKey, HardwareId), the environment services, trial state (TrialStateStore) and string encryption.</summary>
     public class MachineTests
     {
         private static ILicenseContext Context

@@ -63,7 +63,7 @@ namespace ZalreFen.SmartField.Tests
             Assert.Throws<NotSupportedException>(() => ((ISignatureProvider)xml).SignData(Data));
         }
 
-        // A6: key pair creation, export/import round trip, PEM.
+        // Key pair creation, export/import round trip, PEM.
         [Fact]
         public void RSASignature_KeysRoundTrip_AndWritePem()
         {

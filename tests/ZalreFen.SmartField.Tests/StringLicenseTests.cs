@@ -73,7 +73,7 @@ namespace ZalreFen.SmartField.Tests
             return (rsa, RSASignature.FromKeys(rsa.ExportKeys(true)));
         }
 
-        // A4: every part the loader reads survives ToString()/ToString("b85") and a new builder's Parse, and the signature holds.
+        // Every part the loader reads survives ToString()/ToString("b85") and a new builder's Parse, and the signature holds.
         [Theory]
         [InlineData("ECDSA", "")]
         [InlineData("ECDSA", "b85")]
@@ -182,7 +182,7 @@ namespace ZalreFen.SmartField.Tests
             Assert.False(Accepts(new StringLicenseBuilder(verifier), text));
         }
 
-        // A8: each encoding round-trips random bytes; CanDecode refuses text of another alphabet.
+        // Each encoding round-trips random bytes; CanDecode refuses text of another alphabet.
         [Theory]
         [InlineData("b32")]
         [InlineData("b85")]
@@ -216,7 +216,7 @@ namespace ZalreFen.SmartField.Tests
             Assert.Throws<FormatException>(() => new Base32Encoding().Decode("MZXW6YR"));
         }
 
-        // A8: IdGenerator ids have the asked length and prefix, and differ each call.
+        // IdGenerator ids have the asked length and prefix, and differ each call.
         [Theory]
         [InlineData(IdFormat.Hex, "0123456789ABCDEF")]
         [InlineData(IdFormat.Decimal, "0123456789")]
