@@ -1,7 +1,9 @@
 using System;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
 
 // Buffering transform: collects bytes until a block is full and passes the block to the inner transform
-internal class BufferedTransform : TransformBase {
+internal class BufferedTransform : BufferedCipherBase {
 	#region Fields
 
 	// Buffer for one block
@@ -12,7 +14,7 @@ internal class BufferedTransform : TransformBase {
 	internal bool Encrypting;
 
 	// Inner block transform
-	internal IKeyProvider Inner;
+	internal IBlockCipher Inner;
 	#endregion
 
 	#region Constructors
@@ -22,41 +24,41 @@ internal class BufferedTransform : TransformBase {
 
 	#endregion
 
-	#region TransformBase Implementation
+	#region BufferedCipherBase Implementation
 
-	public override string Name {
-		get { return Inner.EncryptionMethod; }
+	public override string AlgorithmName {
+		get { return Inner.AlgorithmName; }
 	}
 
-	public override void ChangeDirection(bool encrypt, RSACryptoTransform transform) {
+	public override void Init(bool encrypt, ICipherParameters transform) {
 		Encrypting = encrypt;
-		WrappedStream wrapped = transform as WrappedStream;
+		ParametersWithRandom wrapped = transform as ParametersWithRandom;
 		if (wrapped != null) {
-			transform = wrapped.Inner;
+			transform = wrapped.Parameters;
 		}
-		Clear();
-		Inner.ChangeDirection(encrypt, transform);
+		Reset();
+		Inner.Init(encrypt, transform);
 	}
 
 	// Block size of the inner transform
-	public override int Forward() {
-		return Inner.Forward();
+	public override int GetBlockSize() {
+		return Inner.GetBlockSize();
 	}
 
 	// How many bytes will be output (whole blocks only) after adding length bytes
-	public override int RawData2Id(int length) {
+	public override int GetUpdateOutputSize(int length) {
 		int total = length + Position;
 		int partial = total % Data.Length;
 		return total - partial;
 	}
 
 	// How many bytes the final transform will output
-	public override int Id2RawData(int length) {
+	public override int GetOutputSize(int length) {
 		return length + Position;
 	}
 
 	// Adds one byte. Returns the number of bytes written
-	public override int TransformBlock(byte src, byte[] dest, int offset) {
+	public override int ProcessByte(byte src, byte[] dest, int offset) {
 		Data[Position++] = src;
 
 		// If the block is not full yet
@@ -65,18 +67,18 @@ internal class BufferedTransform : TransformBase {
 		}
 
 		if (offset + Data.Length > dest.Length) {
-			throw new TransformException("Destination Buffer is too small");
+			throw new DataLengthException("Destination Buffer is too small");
 		}
 
 		Position = 0;
-		return Inner.TransformBlock(Data, 0, dest, offset);
+		return Inner.ProcessBlock(Data, 0, dest, offset);
 	}
 
-	public override byte[] TransformBlock(byte src) {
-		int size = RawData2Id(1);
+	public override byte[] ProcessByte(byte src) {
+		int size = GetUpdateOutputSize(1);
 		byte[] output = size > 0 ? new byte[size] : null;
 
-		int written = TransformBlock(src, output, 0);
+		int written = ProcessByte(src, output, 0);
 
 		if (size <= 0) {
 			return output;
@@ -91,14 +93,14 @@ internal class BufferedTransform : TransformBase {
 		return output;
 	}
 
-	public override byte[] TransformBlock(byte[] src, int offset, int length) {
+	public override byte[] ProcessBytes(byte[] src, int offset, int length) {
 		if (src == null) throw new ArgumentNullException("src");
 		if (length < 1) return null;
 
-		int size = RawData2Id(length);
+		int size = GetUpdateOutputSize(length);
 		byte[] tmpBuffer = size > 0 ? new byte[size] : null;
 
-		int res = TransformBlock(src, offset, length, tmpBuffer, 0);
+		int res = ProcessBytes(src, offset, length, tmpBuffer, 0);
 
 		if (size <= 0) {
 			return tmpBuffer;
@@ -115,16 +117,16 @@ internal class BufferedTransform : TransformBase {
 		return tmpBuffer;
 	}
 
-	public override int TransformBlock(byte[] src, int offset, int length, byte[] dest, int outputOffset) {
+	public override int ProcessBytes(byte[] src, int offset, int length, byte[] dest, int outputOffset) {
 		if (length < 0) throw new ArgumentException("length");
 		if (length == 0) return 0;
 
-		int blockSize = Forward();
-		int dLen = RawData2Id(length);
+		int blockSize = GetBlockSize();
+		int dLen = GetUpdateOutputSize(length);
 
 		// Check that enough bytes are allocated
 		if (dLen > 0 && outputOffset + dLen > dest.Length) {
-			throw new TransformException("Destination Buffer is too small");
+			throw new DataLengthException("Destination Buffer is too small");
 		}
 
 		int res = 0;
@@ -133,14 +135,14 @@ internal class BufferedTransform : TransformBase {
 		if (length > free) {
 			// Fill the buffer up to a whole block and transform it
 			Array.Copy(src, offset, Data, Position, free);
-			res += Inner.TransformBlock(Data, 0, dest, outputOffset);
+			res += Inner.ProcessBlock(Data, 0, dest, outputOffset);
 			Position = 0;
 			offset += free;
 			length -= free;
 
 			// Transform whole blocks directly, bypassing the buffer
 			for (; length > Data.Length; length -= blockSize, offset += blockSize) {
-				res += Inner.TransformBlock(src, offset, dest, outputOffset + res);
+				res += Inner.ProcessBlock(src, offset, dest, outputOffset + res);
 			}
 		}
 
@@ -149,24 +151,24 @@ internal class BufferedTransform : TransformBase {
 		Position += length;
 
 		if (Position == Data.Length) {
-			res += Inner.TransformBlock(Data, 0, dest, outputOffset + res);
+			res += Inner.ProcessBlock(Data, 0, dest, outputOffset + res);
 			Position = 0;
 		}
 
 		return res;
 	}
 
-	public override byte[] TransformFinalBlock() {
-		byte[] res = m_emptyArray;
-		int size = Id2RawData(0);
+	public override byte[] DoFinal() {
+		byte[] res = EmptyBuffer;
+		int size = GetOutputSize(0);
 
 		if (size <= 0) {
-			Clear();
+			Reset();
 			return res;
 		}
 
 		res = new byte[size];
-		int written = TransformFinalBlock(res, 0);
+		int written = DoFinal(res, 0);
 
 		if (written >= res.Length) {
 			return res;
@@ -177,21 +179,21 @@ internal class BufferedTransform : TransformBase {
 		return tmpBuffer;
 	}
 
-	public override byte[] TransformFinalBlock(byte[] src, int offset, int length) {
+	public override byte[] DoFinal(byte[] src, int offset, int length) {
 		if (src == null) throw new ArgumentNullException("src");
 
-		int size = Id2RawData(length);
-		byte[] dest = m_emptyArray;
+		int size = GetOutputSize(length);
+		byte[] dest = EmptyBuffer;
 
 		if (size <= 0) {
-			Clear();
+			Reset();
 			return dest;
 		}
 
 		dest = new byte[size];
 
-		int total = length > 0 ? TransformBlock(src, offset, length, dest, 0) : 0;
-		total += TransformFinalBlock(dest, total);
+		int total = length > 0 ? ProcessBytes(src, offset, length, dest, 0) : 0;
+		total += DoFinal(dest, total);
 
 		if (total >= dest.Length) {
 			return dest;
@@ -203,36 +205,36 @@ internal class BufferedTransform : TransformBase {
 	}
 
 	// Transforms the rest of the buffer and writes it to dest. The buffer is cleared afterwards
-	public override int TransformFinalBlock(byte[] dest, int offset) {
+	public override int DoFinal(byte[] dest, int offset) {
 		try {
 			if (Position == 0) {
 				return 0;
 			}
 
-			if (!Inner.CanTransformPartialBlock) {
-				throw new TransformException(StringDecoder.Decode("", 63489));
+			if (!Inner.IsPartialBlockOkay) {
+				throw new DataLengthException(StringDecoder.Decode("", 63489));
 			}
 
 			if (offset + Position > dest.Length) {
-				throw new TransformException(StringDecoder.Decode("", 59833));
+				throw new DataLengthException(StringDecoder.Decode("", 59833));
 			}
 
-			Inner.TransformBlock(Data, 0, Data, 0);
+			Inner.ProcessBlock(Data, 0, Data, 0);
 			Array.Copy(Data, 0, dest, offset, Position);
 
 			return Position;
 		} finally {
-			Clear();
+			Reset();
 		}
 	}
 
 	// Clears the buffer
-	public override void Clear() {
+	public override void Reset() {
 		// Zero the array
 		Array.Clear(Data, 0, Data.Length);
 		Position = 0;
 		// Clear the inner transform
-		Inner.Clear();
+		Inner.Reset();
 	}
 	#endregion
 }

@@ -1,13 +1,17 @@
 using System;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
 
 internal sealed class TextCipher {
-	private readonly IKeyProvider keyProvider;
+	private readonly IBlockCipher cipher;
 	private readonly System.Text.Encoding encoding;
 	private IIvProvider ivProvider;
 	private CipherTransform transform;
 
 	public TextCipher() {
-		keyProvider = new DefaultKeyProvider();
+		cipher = new CbcBlockCipher(new AesEngine());
 		encoding = System.Text.Encoding.UTF8;
 		ivProvider = new DefaultIvProvider();
 	}
@@ -27,16 +31,16 @@ internal sealed class TextCipher {
 
 		try {
 			if(ivProvider != null) {
-				transform = new CipherTransform(keyProvider, ivProvider);
+				transform = new CipherTransform(cipher, ivProvider);
 			}
 			else {
-				transform = new CipherTransform(keyProvider);
+				transform = new CipherTransform(cipher);
 			}
 
-			transform.Init(encrypt, new DataChunk(key));
+			transform.Init(encrypt, new KeyParameter(key));
 			returnValue = transform.DoFinal(input);
 		}
-		catch(CipherException ex) {
+		catch(CryptoException ex) {
 			throw new InvalidOperationException(ex.Message);
 		}
 
