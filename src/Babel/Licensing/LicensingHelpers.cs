@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using Babel.Licensing;
+using Org.BouncyCastle.Security;
 
 internal static class ByteUtilities
 {
@@ -66,7 +67,7 @@ internal static class ByteUtilities
     public static byte[] CreateRandomBytes(int length)
     {
         byte[] bytes = new byte[length];
-        new RandomSource().NextBytes(bytes);
+        new SecureRandom().NextBytes(bytes);
         return bytes;
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using Org.BouncyCastle.Security;
 
 namespace Babel.Licensing
 {
@@ -10,7 +11,7 @@ namespace Babel.Licensing
     {
         private string _prefix;
         private int _length;
-        private RandomSource _rng;
+        private SecureRandom _rng;
         private IdFormat _format;
 
         /// <summary>
@@ -70,7 +71,7 @@ namespace Babel.Licensing
 
             Prefix = prefix;
             Length = length;
-            _rng = new RandomSource();
+            _rng = new SecureRandom();
             _format = IdFormat.Hex;
         }
 

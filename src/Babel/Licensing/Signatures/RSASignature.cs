@@ -296,7 +296,7 @@ namespace Babel.Licensing
 			RsaKeyGenerationParameters parameters;
 			parameters = new RsaKeyGenerationParameters(
 				BigInteger.ValueOf(3),
-				new RandomSource(),
+				new SecureRandom(),
 				keySize,
 				25);
 			generator = new RsaKeyPairGenerator();

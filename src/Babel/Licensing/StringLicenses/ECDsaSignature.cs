@@ -145,7 +145,7 @@ namespace Babel.Licensing
         public void CreateKeyPair()
         {
             ECKeyPairGenerator generator = new ECKeyPairGenerator("EC");
-            generator.Init(new ECKeyGenerationParameters(CurveOid(_keySize), new RandomSource()));
+            generator.Init(new ECKeyGenerationParameters(CurveOid(_keySize), new SecureRandom()));
             AsymmetricCipherKeyPair pair = generator.GenerateKeyPair();
             _publicKey = (ECPublicKeyParameters)pair.Public;
             _privateKey = (ECPrivateKeyParameters)pair.Private;
